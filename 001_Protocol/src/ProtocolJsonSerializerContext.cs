@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace Protocol
+{
+    [JsonSerializable(typeof(UserInfoResponse))]
+    [JsonSerializable(typeof(UserInfo))]
+    [JsonSerializable(typeof(VersionInfoResponse))]
+    public partial class ProtocolJsonSerializerContext : JsonSerializerContext
+    {
+    }
+}

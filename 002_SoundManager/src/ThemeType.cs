@@ -1,0 +1,11 @@
+namespace SoundManager
+{
+    /// <summary>
+    /// Application colour theme.
+    /// </summary>
+    public enum ThemeType
+    {
+        Light,
+        Dark
+    }
+}
