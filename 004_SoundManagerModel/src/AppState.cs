@@ -3,13 +3,6 @@ using System.Globalization;
 
 namespace SoundManager.Model
 {
-    public enum LanguageType
-    {
-        CN,
-        EN,
-        JPY
-    }
-
     public static class LanguageTypeResolver
     {
         public static LanguageType ResolveFromCurrentCulture()
