@@ -183,7 +183,7 @@ namespace SoundManager
                 throw new InvalidOperationException("No PortAudio output device is available.");
             }
 
-            DeviceInfo outputInfo = PortAudio.GetDeviceInfo(outputDevice);
+            PortAudioSharp.DeviceInfo outputInfo = PortAudio.GetDeviceInfo(outputDevice);
             StreamParameters outputParameters = new StreamParameters
             {
                 device = outputDevice,

@@ -1,4 +1,3 @@
-using MauiBlazorToolkit.Core.Enums;
 using Microsoft.EntityFrameworkCore;
 using Protocol;
 using System;
