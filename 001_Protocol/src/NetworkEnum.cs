@@ -81,6 +81,16 @@ namespace Protocol
         /// </summary>
         ChangePasswordFailed,
 		#endregion
+
+        #region Client-side codes: set by the client itself, never sent by the server
+        ServerError,
+
+        NetworkError,
+
+        Reject,
+
+        ExceptionError,
+        #endregion
 	}
 
 	/// <summary>
@@ -91,6 +101,10 @@ namespace Protocol
 		CN,
 		EN,
 		JPY,
+		/// <summary>
+		/// No configuration: every key is shown unchanged.
+		/// </summary>
+		None,
 	}
 }
 

@@ -4,7 +4,6 @@ using SoundManager.Systems;
 
 namespace SoundManager;
 
-[XamlFilePath("App.xaml")]
 public partial class App : Application
 {
     public static App Instance { get; private set; }
@@ -31,7 +30,7 @@ public partial class App : Application
 
     /// <summary>
     /// Exactly one window is returned at startup: login when not signed in, otherwise the main
-    /// window.
+    /// window. It is built without opening it, since MAUI opens the window returned here.
     /// </summary>
     protected override Window CreateWindow(IActivationState? activationState)
     {
@@ -39,13 +38,13 @@ public partial class App : Application
         if (UserSystem.CheckLoginState() == false)
         {
             LoginWindow loginWindow = new LoginWindow();
-            loginWindow.Show();
+            loginWindow.Show(false);
             return loginWindow.window;
         }
         else
         {
             MainWindow mainWindow = new MainWindow();
-            mainWindow.Show();
+            mainWindow.Show(false);
             return mainWindow.window;
         }
     }

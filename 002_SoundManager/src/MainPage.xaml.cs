@@ -7,8 +7,6 @@ using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.JSInterop;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Win32;
-using Microsoft.Windows.AppNotifications;
-using SoundManager.Common;
 using SoundManager.Components;
 using SoundManager.WinUI;
 

@@ -234,17 +234,17 @@ namespace SoundManager
                 // A ban or bad-credentials reply stops the refresh before any user info is
                 // fetched. Any other failure, including a network error, returns null and leaves
                 // the state as it is.
-                if (checkTokenResponse != null && checkTokenResponse.errorCode == ErrorCode.AccountBanned)
+                if (checkTokenResponse != null && checkTokenResponse.errorCode == ErrorCode.UserBanned)
                 {
                     TryMarkAccountBanned(email, token);
                     return null;
                 }
-                if (checkTokenResponse != null && checkTokenResponse.errorCode == ErrorCode.InvalidCredentials)
+                if (checkTokenResponse != null && checkTokenResponse.errorCode == ErrorCode.InvalidToken)
                 {
                     TryMarkLoginInvalidated(email, token);
                     return null;
                 }
-                if (checkTokenResponse == null || checkTokenResponse.errorCode != ErrorCode.Success)
+                if (checkTokenResponse == null || checkTokenResponse.errorCode != ErrorCode.None)
                     return null;
                 // A confirmed token clears any pending ban or invalidation, and its new expiry is
                 // stored.
@@ -258,12 +258,12 @@ namespace SoundManager
                     { "email", email },
                     { "token", token },
                 });
-            if (response != null && response.errorCode == ErrorCode.InvalidCredentials)
+            if (response != null && response.errorCode == ErrorCode.InvalidToken)
             {
                 TryMarkLoginInvalidated(email, token);
                 return null;
             }
-            if (response == null || response.errorCode != ErrorCode.Success || response.userInfo == null)
+            if (response == null || response.errorCode != ErrorCode.None || response.userInfo == null)
                 return null;
             var userInfo = response.userInfo;
             if (!TryApplyUserInfo(email, token, userInfo))
@@ -347,7 +347,7 @@ namespace SoundManager
                     responseContent,
                     ProtocolJsonSerializerContext.Default.VersionInfoResponse);
                 return versionInfoResponse != null
-                    && versionInfoResponse.errorCode == ErrorCode.Success
+                    && versionInfoResponse.errorCode == ErrorCode.None
                     && !string.IsNullOrWhiteSpace(versionInfoResponse.contactEmail)
                     ? versionInfoResponse.contactEmail
                     : null;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices.WindowsRuntime;
 using Microsoft.UI.Input;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.LifecycleEvents;
@@ -8,15 +7,11 @@ using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Navigation;
-using Windows.ApplicationModel;
-using Windows.ApplicationModel.Activation;
 using WinRT.Interop;
 using Windows.Graphics;
 using Microsoft.Maui.Handlers;
 using Microsoft.UI.Xaml.Media;
 using static System.Net.WebRequestMethods;
-using SoundManager.Services;
 
 namespace SoundManager.WinUI;
 
@@ -41,7 +36,7 @@ public partial class App : MauiWinUIApplication
         // startup background, title-bar colors for the current theme, and an entry in the set.
         WindowHandler.Mapper.AppendToMapping("IWindow", (handler, view) =>
         {
-            var nativeWindow = handler.PlatformView;
+            var nativeWindow = (Microsoft.UI.Xaml.Window)handler.PlatformView;
             ApplyDarkStartupBackground(nativeWindow);
             var windowId = Win32Interop.GetWindowIdFromWindow(WindowNative.GetWindowHandle(nativeWindow));
             AppWindow? appWindow = AppWindow.GetFromWindowId(windowId);

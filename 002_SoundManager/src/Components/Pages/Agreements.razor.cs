@@ -81,8 +81,8 @@ namespace SoundManager.Components.Pages
             // file.
             string path = LocalizationSystem.currentLanguage switch
             {
-                LanguageType.English => "Policy/agreement.EN.html",
-                LanguageType.Japanese => "Policy/agreement.JPY.html",
+                LanguageType.EN => "Policy/agreement.EN.html",
+                LanguageType.JPY => "Policy/agreement.JPY.html",
                 _ => "Policy/agreement.html"
             };
 

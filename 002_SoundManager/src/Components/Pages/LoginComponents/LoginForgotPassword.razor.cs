@@ -336,7 +336,7 @@ public class LoginForgotPassword : BaseComponent
                 ShowWarning(response.errorCode);
                 // Any code other than Accept cancels the countdown at once, so the user can
                 // correct the e-mail and resend without waiting out the minute.
-                if (response.errorCode != Protocol.ErrorCode.Accept)
+                if (response.errorCode != Protocol.ErrorCode.None)
                 {
                     countdownTimer.Stop();
                     countdownTimer.Dispose();
@@ -419,7 +419,7 @@ public class LoginForgotPassword : BaseComponent
             {
                 ShowWarning(response.errorCode);
                 // 修改密码成功跳转到重置完成界面
-                if (response.errorCode == Protocol.ErrorCode.Accept)
+                if (response.errorCode == Protocol.ErrorCode.None)
                 {
                     // Only Accept leaves this page. Any other code keeps the filled form so the
                     // user can retry.

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using static SoundManager.Windows.WindowFactory;
 
 namespace SoundManager.Components.Pages.LoginComponents
 {
@@ -196,7 +195,7 @@ namespace SoundManager.Components.Pages.LoginComponents
                 {
                     { "email", Email },
                     { "password", Password },
-                    { "clientType", Protocol.ClientType.Windows.ToString() }
+                    { "clientType", Protocol.ClientType.PC.ToString() }
                 };
 
                 Protocol.LoginResponse? response = await this.PostAsync<Protocol.LoginResponse>(url, form);
@@ -205,7 +204,7 @@ namespace SoundManager.Components.Pages.LoginComponents
                 {
                     ShowWarning(response.errorCode);
 
-                    if (response.errorCode == Protocol.ErrorCode.Success)
+                    if (response.errorCode == Protocol.ErrorCode.None)
                     {
                         // Login state is saved first, and the main window is shown before the
                         // login window closes.

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using SoundManager.Services;
 using SoundManager.Windows;
 
 namespace SoundManager.Components.Pages.LoginComponents;

@@ -190,7 +190,7 @@ public partial class LoginRegister : BaseComponent
 
                 // Only a failure reply ends the countdown early so the user can retry at once; a
                 // success keeps the 60-second wait.
-                if (response.errorCode != ErrorCode.Success)
+                if (response.errorCode != ErrorCode.None)
                 {
                     countdownTimer.Stop();
                     countdownTimer.Dispose();
@@ -257,7 +257,7 @@ public partial class LoginRegister : BaseComponent
             if (response != null)
             {
                 ShowWarning(response.errorCode);
-                if (response.errorCode == ErrorCode.Success)
+                if (response.errorCode == ErrorCode.None)
                 {
                     // The window switches only on success; any other code leaves the form filled
                     // in for correction.

@@ -528,7 +528,7 @@ namespace SoundManager.Components.Pages.MainComponents
                 string json = await response.Content.ReadAsStringAsync();
                 VersionInfoResponse result =
                     JsonSerializer.Deserialize(json, ProtocolJsonSerializerContext.Default.VersionInfoResponse);
-                if (result == null || result.errorCode != ErrorCode.Success)
+                if (result == null || result.errorCode != ErrorCode.None)
                 {
                     return;
                 }
