@@ -6,7 +6,6 @@ using System.Linq;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using SoundManager.DBServices.SoundService;
 using SoundManager.Systems;
 
 namespace SoundManager
@@ -182,7 +181,7 @@ namespace SoundManager
                     scopeElapsedMilliseconds = phaseStopwatch.ElapsedMilliseconds;
                     resources.FilePath = filePath;
                     phaseStopwatch.Restart();
-                    resources.Reader = SoundSystem.AudioReaderFactory.CreateReader(filePath);
+                    resources.Reader = Systems.SoundSystem.AudioReaderFactory.CreateReader(filePath);
                     readerElapsedMilliseconds = phaseStopwatch.ElapsedMilliseconds;
                     // On failure, the current playback is also stopped and cleared, so a failed
                     // Play never leaves the previous sound running.

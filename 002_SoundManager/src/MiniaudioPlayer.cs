@@ -26,7 +26,7 @@ namespace SoundManager
         private readonly object _lockObject = new object();
         private ma_device_data_proc _dataCallback;
 
-        public MiniaudioPlayer()
+        public unsafe MiniaudioPlayer()
         {
             // 固定委托引用，避免GC回收
             _dataCallback = DeviceCallback;

@@ -326,7 +326,7 @@ public static class SoundLibrarySystem
             Name = fileInfo.Name,
             SoundFolderId = soundFolderId,
             Format = fileInfo.Extension.ToLowerInvariant(),
-            WaveformPreviewStatus = WaveformPreviewStatus.NotNeeded,
+            WaveformPreviewStatus = WaveformPreviewStatus.None,
             IsMissing = false,
             MissingDetectedAt = null,
             IsUnavailable = false,

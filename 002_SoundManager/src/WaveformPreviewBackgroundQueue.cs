@@ -515,7 +515,7 @@ public static class WaveformPreviewBackgroundQueue
                 }
 
                 // Takes the lowest ids without a stored preview, below the large-file size, and
-                // not marked with status 1. The ids come back in id order, at most 100 per query.
+                // not marked Pending. The ids come back in id order, at most 100 per query.
                 int[] pendingIds = FetchPendingSmallPreviewIds();
                 int[] soundIds = pendingIds
                     .Where(soundId => !IsCanceled(soundId))
@@ -556,7 +556,7 @@ public static class WaveformPreviewBackgroundQueue
     {
         using AppDbContext context = new();
         return context.Sounds.AsNoTracking()
-            .Where(sound => sound.WaveformPreviewStatus != 1
+            .Where(sound => sound.WaveformPreviewStatus != WaveformPreviewStatus.Pending
                 && (sound.WaveformPreview == null || sound.WaveformPreview.Length == 0)
                 && sound.Size < 209715200L)
             .OrderBy(sound => sound.Id)

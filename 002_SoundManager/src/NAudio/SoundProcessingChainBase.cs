@@ -113,7 +113,7 @@ namespace SoundManager.NAudio
 
         protected WaveStream? CreateReader(string filePath)
         {
-            return SoundSystem.AudioReaderFactory.CreateReader(filePath);
+            return Systems.SoundSystem.AudioReaderFactory.CreateReader(filePath);
         }
 
 

@@ -193,7 +193,7 @@ namespace SoundManager.Systems
             // Any value other than Middle or High, including Low, gives 20 bars.
             return GetWaveformDensityLevel() switch
             {
-                WaveformDensityLevel.Middle => 30,
+                WaveformDensityLevel.Medium => 30,
                 WaveformDensityLevel.High => 50,
                 _ => 20
             };

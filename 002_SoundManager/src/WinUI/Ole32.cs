@@ -31,5 +31,11 @@ namespace SoundManager.WinUI
         /// <returns>HRESULT 初始化结果。</returns>
         [DllImport("ole32.dll")]
         public static extern int OleInitialize(nint pvReserved);
+
+        [DllImport("ole32.dll")]
+        public static extern int OleSetClipboard(IDataObject pDataObj);
+
+        [DllImport("ole32.dll")]
+        public static extern int OleFlushClipboard();
     }
 }

@@ -754,14 +754,14 @@ public partial class MainList : ComponentBase, IAsyncDisposable
                 continue;
             }
 
-            // Ready with no stored bytes is treated as not generated and put back to Queued so it
+            // Ready with no stored bytes is treated as not generated and put back to Pending so it
             // can be regenerated.
             if (persistedState.WaveformPreviewStatus == WaveformPreviewStatus.Ready && persistedPreview.Length == 0)
             {
                 ApplyWaveformPreviewState(
                     loadedSound,
                     null,
-                    WaveformPreviewStatus.Queued,
+                    WaveformPreviewStatus.Pending,
                     persistedState.WaveformPreviewUpdatedAt);
                 continue;
             }
@@ -820,7 +820,7 @@ public partial class MainList : ComponentBase, IAsyncDisposable
         var pendingSounds = sounds
             .Where(sound => sound is not null
                 && sound.Id > 0
-                && sound.WaveformPreviewStatus == WaveformPreviewStatus.Queued
+                && sound.WaveformPreviewStatus == WaveformPreviewStatus.Pending
                 && (sound.WaveformPreview is null || sound.WaveformPreview.Length == 0))
             .ToArray();
         // Failed previews are retried only after the cooldown in CanRetryFailedWaveformPreview, so

@@ -101,7 +101,7 @@ namespace SoundManager.Components.Pages.MainComponents
         {
             // Only finished previews with data are drawn. Any other status, or empty data, gets a
             // flat placeholder of the same bar count so the row layout doesn't shift.
-            if (sound.WaveformPreviewStatus == WaveformPreviewStatus.完成)
+            if (sound.WaveformPreviewStatus == WaveformPreviewStatus.Ready)
             {
                 var bars = sound.WaveformPreview;
                 if (bars != null && bars.Length > 0)
