@@ -1,3 +1,5 @@
+using System;
+
 namespace Protocol
 {
     /// <summary>
@@ -7,10 +9,13 @@ namespace Protocol
     {
         /// <summary>
         /// Every address below is built from this value on each read, so changing it switches all
-        /// of them. Being const, it is copied into other assemblies at compile time, so those
-        /// assemblies must be rebuilt too.
+        /// of them. It is read once from the SOUNDMANAGER_API_ROOT setting (host and port, e.g.
+        /// localhost:5443), and is the production host when that is unset.
         /// </summary>
-        public const string root = "www.harborapp.example";
+        public static readonly string root =
+            Environment.GetEnvironmentVariable("SOUNDMANAGER_API_ROOT") is { Length: > 0 } configuredRoot
+                ? configuredRoot
+                : "www.harborapp.example";
         public const string Protocol = "https://";
 
         public static string webRoot

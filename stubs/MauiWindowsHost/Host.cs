@@ -118,7 +118,7 @@ namespace Microsoft.Maui
         public static HostDispatcher Dispatcher { get; } = new();
 
         /// <summary>Answers what an open window shows (a URL), or null when it is not theirs.</summary>
-        public static List<Func<MauiWindow, string?>> WindowViewers { get; } = new();
+        public static List<Func<MauiWindow, string?>> WindowViewers { get; } = [WebViewSource];
 
         /// <summary>Told when a window closes.</summary>
         public static event Action<MauiWindow>? WindowClosed;
@@ -158,6 +158,22 @@ namespace Microsoft.Maui
             {
                 Dispatcher.Stop();
             }
+        }
+
+        /// <summary>
+        /// A page showing a MAUI WebView shows its URL; for an HTML source, the address its form
+        /// posts to.
+        /// </summary>
+        private static string? WebViewSource(MauiWindow window)
+        {
+            var webView = (window.Page as ContentPage)?.Content as WebView;
+            return webView?.Source switch
+            {
+                UrlWebViewSource url => url.Url,
+                HtmlWebViewSource html => System.Net.WebUtility.HtmlDecode(
+                    System.Text.RegularExpressions.Regex.Match(html.Html ?? "", "action=\"([^\"]*)\"").Groups[1].Value),
+                _ => null,
+            };
         }
 
         internal static void InstallEssentials()

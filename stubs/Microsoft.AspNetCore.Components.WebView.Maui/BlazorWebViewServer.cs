@@ -125,7 +125,13 @@ public static partial class BlazorWebViewServer
             var port = Environment.GetEnvironmentVariable("SOUNDMANAGER_PORT") is { Length: > 0 } p ? p : "5080";
             builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
             builder.Logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning);
-            builder.Services.AddServerSideBlazor();
+            // A window's page is one web view: when its browser page goes, its circuit goes with it.
+            builder.Services.AddServerSideBlazor(options =>
+            {
+                options.DisconnectedCircuitMaxRetained = 0;
+                options.DisconnectedCircuitRetentionPeriod = TimeSpan.Zero;
+                options.DetailedErrors = true;
+            });
             ForwardMauiServices(builder.Services, mauiProvider);
 
             var app = builder.Build();
