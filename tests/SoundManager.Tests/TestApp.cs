@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Maui;
+using SoundManager.Stubs.AccountServer;
 
 namespace SoundManager.Tests;
 
@@ -21,8 +22,14 @@ public sealed class TestApp
 
     public HttpClient Http { get; } = new();
 
+    /// <summary>The account stand-in's users, served in-process on https://localhost.</summary>
+    public AccountStore Accounts { get; } = new();
+
     private TestApp()
     {
+        var accountPort = FreePort();
+        AccountServer.Create($"https://localhost:{accountPort}", Accounts).StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("SOUNDMANAGER_API_ROOT", $"localhost:{accountPort}");
         Environment.SetEnvironmentVariable("SOUNDMANAGER_DATA", DataRoot);
         Environment.SetEnvironmentVariable("SOUNDMANAGER_PORT", FreePort().ToString());
         var thread = new Thread(() => Microsoft.UI.Xaml.Application.Start(_ => new SoundManager.WinUI.App())) { IsBackground = true };
