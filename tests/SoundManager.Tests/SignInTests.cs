@@ -40,6 +40,13 @@ public class SignInTests : IDisposable
         return login;
     }
 
+    // Found and fired in one dispatcher step, so no render runs between the two.
+    private static void Change(IRenderedComponent<Login> login, string selector, object value) =>
+        login.InvokeAsync(() => login.Find(selector).Change(value)).Wait();
+
+    private static void Click(IRenderedComponent<Login> login, string selector) =>
+        login.InvokeAsync(() => login.Find(selector).Click()).Wait();
+
     private static string Text(IRenderedComponent<Login> login) => login.Find(".login-container").TextContent;
 
     private void WaitForText(IRenderedComponent<Login> login, string text) =>
@@ -48,15 +55,15 @@ public class SignInTests : IDisposable
     private string Register(string email, string password)
     {
         var login = OpenLogin(WindowType.Register);
-        login.Find("#email").Change(email);
-        login.Find("#password").Change(password);
-        login.Find("#password-confirm").Change(password);
+        Change(login, "#email", email);
+        Change(login, "#password", password);
+        Change(login, "#password-confirm", password);
         var previous = _app.Accounts.LastCode(email);
-        login.Find(".send-to-email").Click();
+        Click(login, ".send-to-email");
         var code = TestApp.WaitFor(() => _app.Accounts.LastCode(email) is { } sent && sent != previous ? sent : null);
-        login.Find("#verification-code").Change(code);
-        login.Find("#agree").Change(true);
-        login.Find("button.prime-btn").Click();
+        Change(login, "#verification-code", code);
+        Change(login, "#agree", true);
+        Click(login, "button.prime-btn");
         WaitForText(login, "您已完成注册");
         return code;
     }
@@ -66,14 +73,14 @@ public class SignInTests : IDisposable
     {
         var email = $"new{Guid.NewGuid():N}@test.dev";
         var login = OpenLogin(WindowType.Register);
-        login.Find("#email").Change(email);
-        login.Find("#password").Change("secret123");
-        login.Find("#password-confirm").Change("secret123");
-        login.Find(".send-to-email").Click();
+        Change(login, "#email", email);
+        Change(login, "#password", "secret123");
+        Change(login, "#password-confirm", "secret123");
+        Click(login, ".send-to-email");
         TestApp.WaitFor(() => _app.Accounts.LastCode(email));
-        login.Find("#verification-code").Change("000000x");
-        login.Find("#agree").Change(true);
-        login.Find("button.prime-btn").Click();
+        Change(login, "#verification-code", "000000x");
+        Change(login, "#agree", true);
+        Click(login, "button.prime-btn");
         WaitForText(login, "无效的验证码");
         Assert.Null(_app.Accounts.Find(email));
 
@@ -83,8 +90,8 @@ public class SignInTests : IDisposable
 
         BaseComponent.IsCountingDown = false;
         var again = OpenLogin(WindowType.Register);
-        again.Find("#email").Change(email);
-        again.Find(".send-to-email").Click();
+        Change(again, "#email", email);
+        Click(again, ".send-to-email");
         WaitForText(again, "用户已被注册");
     }
 
@@ -96,13 +103,13 @@ public class SignInTests : IDisposable
 
         void SignIn(IRenderedComponent<Login> page, string address, string password)
         {
-            page.Find("#email").Change(address);
-            page.Find("#password").Change(password);
-            page.Find("button.prime-btn").Click();
+            Change(page, "#email", address);
+            Change(page, "#password", password);
+            Click(page, "button.prime-btn");
         }
 
         var login = OpenLogin();
-        login.Find("#agree").Change(true);
+        Change(login, "#agree", true);
         SignIn(login, "", "secret123");
         WaitForText(login, "邮箱为空");
         SignIn(login, $"nobody{Guid.NewGuid():N}@test.dev", "secret123");
@@ -136,13 +143,13 @@ public class SignInTests : IDisposable
 
         BaseComponent.IsCountingDown = false;
         var login = OpenLogin(WindowType.ForgotPassword);
-        login.Find("#email").Change(email);
-        login.Find(".send-to-email").Click();
+        Change(login, "#email", email);
+        Click(login, ".send-to-email");
         var code = TestApp.WaitFor(() => _app.Accounts.LastCode(email));
-        login.Find("#verification-code").Change(code);
-        login.Find("#password").Change("newpass123");
-        login.Find("#password-confirm").Change("newpass123");
-        login.Find("button.prime-btn").Click();
+        Change(login, "#verification-code", code);
+        Change(login, "#password", "newpass123");
+        Change(login, "#password-confirm", "newpass123");
+        Click(login, "button.prime-btn");
         WaitForText(login, "您已成功重置密码");
 
         var account = _app.Accounts.Find(email)!;

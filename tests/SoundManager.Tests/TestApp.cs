@@ -34,7 +34,8 @@ public sealed class TestApp
         Environment.SetEnvironmentVariable("SOUNDMANAGER_PORT", FreePort().ToString());
         var thread = new Thread(() => Microsoft.UI.Xaml.Application.Start(_ => new SoundManager.WinUI.App())) { IsBackground = true };
         thread.Start();
-        BaseAddress = WaitFor(() => BlazorWebViewServer.BaseAddress);
+        WaitFor(() => MauiWindowsHost.OpenWindowLines.Count > 0);
+        BaseAddress = BlazorWebViewServer.BaseAddress!;
     }
 
     public static T WaitFor<T>(Func<T?> probe, int seconds = 30)
