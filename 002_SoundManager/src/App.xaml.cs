@@ -25,6 +25,9 @@ public partial class App : Application
         // 全文検索テーブルを作成（存在しなければ）
         AppDbContext.Instance.EnsureFtsTable();
 
+        // 波形プレビューの未生成分をバックグラウンドで埋める
+        WaveformPreviewBackgroundQueue.EnqueuePendingFromDatabase();
+
         InitializeComponent();
     }
 

@@ -573,6 +573,9 @@ public static class SoundLibrarySystem
             if (!parentId.HasValue)
             {
                 soundLibrary.RootFolderId = folderId;
+                // The old root is deleted; a navigation still pointing at it would be attached and
+                // updated along with the library.
+                soundLibrary.RootFolder = null;
                 db.SoundLibraries.Update(soundLibrary);
                 await db.SaveChangesAsync(cancellationToken);
                 db.ChangeTracker.Clear();
