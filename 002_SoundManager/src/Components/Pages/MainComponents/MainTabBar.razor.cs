@@ -2098,22 +2098,22 @@ namespace SoundManager.Components.Pages.MainComponents
                 builder.AddAttribute(224, "class", "tabBarModalGrid");
 
                 builder.OpenElement(225, "button");
-                builder.AddAttribute(226, "class", "languageOption " + (LocalizationSystem.currentLanguage == LanguageType.Chinese ? "is-active" : ""));
-                builder.AddAttribute(227, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetLanguage(LanguageType.Chinese)));
+                builder.AddAttribute(226, "class", "languageOption " + (LocalizationSystem.currentLanguage == LanguageType.CN ? "is-active" : ""));
+                builder.AddAttribute(227, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetLanguage(LanguageType.CN)));
                 builder.AddMarkupContent(228, "中文");
                 builder.CloseElement();
                 builder.AddMarkupContent(229, "\r\n                ");
 
                 builder.OpenElement(230, "button");
-                builder.AddAttribute(231, "class", "languageOption " + (LocalizationSystem.currentLanguage == LanguageType.English ? "is-active" : ""));
-                builder.AddAttribute(232, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetLanguage(LanguageType.English)));
+                builder.AddAttribute(231, "class", "languageOption " + (LocalizationSystem.currentLanguage == LanguageType.EN ? "is-active" : ""));
+                builder.AddAttribute(232, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetLanguage(LanguageType.EN)));
                 builder.AddContent(233, "English");
                 builder.CloseElement();
                 builder.AddMarkupContent(234, "\r\n                ");
 
                 builder.OpenElement(235, "button");
-                builder.AddAttribute(236, "class", "languageOption " + (LocalizationSystem.currentLanguage == LanguageType.Japanese ? "is-active" : ""));
-                builder.AddAttribute(237, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetLanguage(LanguageType.Japanese)));
+                builder.AddAttribute(236, "class", "languageOption " + (LocalizationSystem.currentLanguage == LanguageType.JPY ? "is-active" : ""));
+                builder.AddAttribute(237, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetLanguage(LanguageType.JPY)));
                 builder.AddMarkupContent(238, "日本語");
                 builder.CloseElement();
 
