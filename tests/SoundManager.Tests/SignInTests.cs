@@ -50,7 +50,7 @@ public class SignInTests : IDisposable
     private static string Text(IRenderedComponent<Login> login) => login.Find(".login-container").TextContent;
 
     private void WaitForText(IRenderedComponent<Login> login, string text) =>
-        login.WaitForAssertion(() => Assert.Contains(text, Text(login)), TimeSpan.FromSeconds(10));
+        login.WaitForAssertion(() => Assert.Contains(LKeys.L(text), Text(login)), TimeSpan.FromSeconds(10));
 
     private string Register(string email, string password)
     {
