@@ -1,4 +1,6 @@
 using SoundManager.Components.Pages;
+using SoundManager.Components.Pages.MainComponents;
+using SoundManager.Systems;
 using SoundManager.Windows;
 
 namespace SoundManager;
@@ -15,10 +17,86 @@ public class MainWindow : WindowBase<MainWindow, MainPage>
     /// <summary>The Main page component shown in this window, once it has rendered.</summary>
     public Main? CurrentMain { get; set; }
 
+    /// <summary>The folder tree shown in this window, once it has rendered.</summary>
+    public MainDirectory? CurrentMainDirectory { get; set; }
+
+    /// <summary>True while the pointer (or a drag) is over the folder tree.</summary>
+    public bool DragOverFileTree { get; set; }
+
+    public bool IsExportDragInProgress { get; private set; }
+
+    public void SetExportDragInProgress(bool inProgress) => IsExportDragInProgress = inProgress;
+
     protected override void InitPage()
     {
         base.InitPage();
         page.Init(window, DefaultNavigateTo);
+    }
+
+    private static AppStateService? AppState => IPlatformApplication.Current?.Services.GetService<AppStateService>();
+
+    /// <summary>Opens with the size stored for the main window, else the default one.</summary>
+    public override void SetDefaultSize(int width, int height)
+    {
+        var (storedWidth, storedHeight) = UserSystem.GetMainWindowProperty();
+        base.SetDefaultSize(storedWidth > 0 ? (int)storedWidth : width, storedHeight > 0 ? (int)storedHeight : height);
+    }
+
+    /// <summary>Stores the size whenever it changes, so the next start opens with it.</summary>
+    protected override void Window_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(Window.Width) or nameof(Window.Height) && window.Width > 0 && window.Height > 0)
+        {
+            AppState?.SetMainWindowProperty(window.Width, window.Height);
+        }
+    }
+
+    /// <summary>
+    /// Imports the folder as a library. When a library with that root already exists, the page's
+    /// toast first asks whether to replace it.
+    /// </summary>
+    public async Task CheckExistsAddLibrary(string path)
+    {
+        var main = CurrentMain;
+        if (main is null || string.IsNullOrWhiteSpace(path))
+            return;
+
+        var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var existing = SoundLibrarySystem.GetSoundLibrarys().FirstOrDefault(library =>
+            library.RootFolder != null && string.Equals(library.RootFolder.GetFullPath(), fullPath, StringComparison.OrdinalIgnoreCase));
+        if (existing is null)
+        {
+            await AddLibraryAsync(main, fullPath);
+            return;
+        }
+
+        await main.ShowReplaceLibraryConfirmToastAsync(async () =>
+        {
+            await SoundLibrarySystem.DeleteSoundLibraryAsync(existing.Id, existing.RootFolderId ?? 0);
+            await AddLibraryAsync(main, fullPath);
+        });
+    }
+
+    private async Task AddLibraryAsync(Main main, string path)
+    {
+        using var lease = SoundLibrarySystem.TryBeginLibraryMutation();
+        if (lease is null)
+            return;
+
+        var progress = new Progress<ImportProgressInfo>(info => _ = main.UpdateImportProgressToastAsync(info));
+        try
+        {
+            var result = await SoundLibrarySystem.AddSoundLibrary(path, progress);
+            if (!result.succeed)
+                Log.Info($"Import failed. Path={path}; Error={result.errorMessage}");
+        }
+        finally
+        {
+            await main.HideImportProgressToastAsync();
+        }
+
+        if (CurrentMainDirectory?.RefreshAction is { } refresh)
+            await refresh();
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ namespace Microsoft.UI.Xaml
 
 namespace Microsoft.Maui
 {
-    public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application
+    public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application, IPlatformApplication
     {
         public IServiceProvider Services { get; private set; } = null!;
 
@@ -72,6 +72,7 @@ namespace Microsoft.Maui
             var mauiApp = CreateMauiApp();
             Services = mauiApp.Services;
             Application = Services.GetRequiredService<IApplication>();
+            IPlatformApplication.Current = this;
             var context = new MauiContext(Services);
             var handler = new HostApplicationHandler();
             handler.SetMauiContext(context);

@@ -432,14 +432,14 @@ public class MainContent : ComponentBase, IAsyncDisposable
         }
 
         return new ExportSelectionSnapshot(
-            SourceFilePath: Sound?.GetFullPath() ?? string.Empty,
-            SelectStart: selectStart,
-            SelectEnd: selectEnd,
-            IsMono: _isMonoMode,
-            Pitch: (float)Math.Pow(2, _pitch / MaxPitch),
-            Rate: (float)_speed,
-            Volume: _volume / 100f,
-            SuggestedFileName: Sound?.Name
+            sourceFilePath: Sound?.GetFullPath() ?? string.Empty,
+            selectStart: selectStart,
+            selectEnd: selectEnd,
+            isMono: _isMonoMode,
+            pitch: (float)Math.Pow(2, _pitch / MaxPitch),
+            rate: (float)_speed,
+            volume: _volume / 100f,
+            suggestedFileName: Sound?.Name
         );
     }
 
@@ -1569,8 +1569,8 @@ public class MainContent : ComponentBase, IAsyncDisposable
     {
         WindowBase<UserWindow, CommonPage>.Instance?.Close();
         new UserWindow().Show(
-            activateWindow: true,
-            owner: WindowBase<MainWindow, MainPage>.Instance
+            openWindow: true,
+            fromWindow: WindowBase<MainWindow, MainPage>.Instance
         );
     }
 
@@ -2958,7 +2958,7 @@ public class MainContent : ComponentBase, IAsyncDisposable
                 return;
             }
 
-            if (result.Status != MainWaveformBuildStatus.Success || result.Data is null)
+            if (result.Status != MainWaveformBuildStatus.Ready || result.Data is null)
             {
                 await ShowAudioUnavailableStateAsync("音频解码失败或格式不支持");
                 return;

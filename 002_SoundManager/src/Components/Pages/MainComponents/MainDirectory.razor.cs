@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using SoundManage.Systems;
 
 namespace SoundManager.Components.Pages.MainComponents
 {
@@ -1063,7 +1062,7 @@ namespace SoundManager.Components.Pages.MainComponents
                     builder.AddEventStopPropagationAttribute(4, "onclick", true);
                     builder.AddAttribute(5, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, (e) => OnNodeContextMenu(e, node)));
                     // Suppresses the webview's own context menu so only the app menu appears.
-                    builder.AddAttribute(6, "oncontextmenu:preventDefault", true);
+                    builder.AddEventPreventDefaultAttribute(6, "oncontextmenu", true);
                     builder.AddEventStopPropagationAttribute(7, "oncontextmenu", true);
 
                     // Arrow

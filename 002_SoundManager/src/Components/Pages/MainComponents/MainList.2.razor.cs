@@ -2,16 +2,10 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.Extensions.Logging;
 using SoundManager.DB;
-using SoundManager.Server;
 using SoundManager.Model;
-using SoundManager.Resources;
-using SoundManager.Server.Services.Systems;
 using Protocol;
 using H.NotifyIcon;
 using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Extensions;
-using CommunityToolkit.Maui.Models;
-using CommunityToolkit.Maui.Views;
 
 namespace SoundManager.Components.Pages.MainComponents
 {

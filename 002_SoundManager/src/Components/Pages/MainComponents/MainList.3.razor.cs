@@ -3,12 +3,8 @@ using CommunityToolkit.Maui.Storage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
-using SoundManage.Utils;
-using SoundManager.Components.Pages.BottomComponents;
-using SoundManager.Components.Pages.BottomComponents.SearchComponents;
 using SoundManager.DB;
 using SoundManager.Model;
-using SoundManager.Utils;
 
 namespace SoundManager.Components.Pages.MainComponents;
 
@@ -870,7 +866,7 @@ public partial class MainList
             bool folderChanged = _currentFolderId != folderId;
             InvalidateCoverPreviewScope();
             ClearMultiSelection();
-            ClearLoadedSoundCache(refreshSearchFilters: false, "folder-change");
+            ClearLoadedSoundCache(clearListViewCache: false, "folder-change");
             _currentFolderId = folderId;
             _hasSelection = true;
             _searchFilterChanged = true;
@@ -921,7 +917,7 @@ public partial class MainList
             InvalidateCoverPreviewScope();
             CancelHoverTrigger();
             ClearMultiSelection();
-            ClearLoadedSoundCache(refreshSearchFilters: true, "selection-clear");
+            ClearLoadedSoundCache(clearListViewCache: true, "selection-clear");
             _hasSelection = false;
             _currentFolderId = 0;
             _searchFilterChanged = true;
@@ -948,7 +944,7 @@ public partial class MainList
         CancelHoverTrigger();
         InvalidateCoverPreviewScope();
         ClearMultiSelection();
-        ClearLoadedSoundCache(refreshSearchFilters: false, "search-change");
+        ClearLoadedSoundCache(clearListViewCache: false, "search-change");
 
         _searchFilter = normalizedFilter;
         _searchFilterChanged = true;

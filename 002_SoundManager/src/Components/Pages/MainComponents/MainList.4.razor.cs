@@ -3,21 +3,12 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
-using SoundManager.Components.Pages.MainComponents.Types.DragSortFileOps;
 using SoundManager.DB;
-using SoundManager.Global;
-using SoundManager.Global.Event;
-using SoundManager.Global.Function;
-using SoundManager.Global.Function.JS.Types;
-using SoundManager.Global.Model;
-using SoundManager.Global.Model.JS.Types;
-using SoundManager.Global.Variable;
 using SoundManager.Model;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using TagLib;
-using static SoundManager.Global.Function.LKeys;
 
 namespace SoundManager.Components.Pages.MainComponents
 {
@@ -136,7 +127,7 @@ namespace SoundManager.Components.Pages.MainComponents
         public async Task InvalidateDataSourceAsync()
         {
             // Clearing the cache here also resets the selection.
-            ClearLoadedSoundCache(resetSelection: true, "data-source-invalidated");
+            ClearLoadedSoundCache(clearListViewCache: true, "data-source-invalidated");
             await RefreshVirtualizeAsync();
             await InvokeAsync(StateHasChanged);
         }
@@ -431,7 +422,7 @@ namespace SoundManager.Components.Pages.MainComponents
                 return;
             }
 
-            QueueVirtualWindowShift(nextWindowStart, reason, forceApply: true);
+            QueueVirtualWindowShift(nextWindowStart, reason, applyImmediately: true);
             await ApplyQueuedVirtualWindowShiftAsync();
         }
 
@@ -760,7 +751,7 @@ namespace SoundManager.Components.Pages.MainComponents
             // Bumping the version makes any in-flight view transition see itself as stale.
             _viewTransitionVersion++;
             _isInitialViewLoading = false;
-            CompletePendingSkeletonPaint(force: false);
+            CompletePendingSkeletonPaint(painted: false);
             ClearPendingNormalListScrollInteraction();
             CancelHoverTrigger();
             CancelVisibleWaveformPreviewPriority();
@@ -1026,8 +1017,8 @@ namespace SoundManager.Components.Pages.MainComponents
                 builder.OpenElement(0, "button");
                 builder.AddAttribute(1, "type", "button");
                 builder.AddAttribute(2, "class", "dir-toggle-button");
-                builder.AddAttribute(3, "data-tooltip", L("展开目录"));
-                builder.AddAttribute(4, "aria-label", L("展开目录"));
+                builder.AddAttribute(3, "data-tooltip", LKeys.L("展开目录"));
+                builder.AddAttribute(4, "aria-label", LKeys.L("展开目录"));
                 builder.AddAttribute(5, "onclick", OnToggleDirectory);
                 // Propagation is stopped so that enclosing elements do not also handle this click.
                 builder.AddEventStopPropagationAttribute(6, "onclick", true);

@@ -9,13 +9,9 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
-using SoundManager.Acc;
-using SoundManager.Config;
 using SoundManager.DB;
-using SoundManager.DB.Context;
 using SoundManager.Model;
 using SoundManager.Systems;
-using SoundManager.Utils;
 
 namespace SoundManager.Components.Pages.MainComponents;
 
@@ -53,46 +49,7 @@ public partial class MainList : ComponentBase, IAsyncDisposable
                 {
                     // List rows pass the row index so a waveform click can set the selection
                     // anchor; history rows pass the entry id instead.
-                    builder.AddContent(cellIndex++, RenderWaveformPreview(sound, col.Width, row.Index));
-                }
-                else
-                {
-                    builder.AddContent(cellIndex++, GetCellValue(sound, col));
-                }
-
-                builder.CloseElement();
-            }
-
-            builder.CloseElement();
-        };
-    }
-    private RenderFragment RenderHistoryRow(PlaybackHistoryEntry entry, int index)
-    {
-        return builder =>
-        {
-            var sound = entry.Sound;
-            RegisterDragSound(sound);
-            builder.OpenElement(0, "div");
-            builder.AddAttribute(1, "class", BuildSoundRowClass(sound, sound.Id == CurrentSoundId, IsSoundMultiSelected(sound)));
-            builder.AddAttribute(2, "style", $"grid-template-columns:{_gridTemplateColumns}");
-            builder.AddAttribute(3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => RequestHistorySelectionAsync(entry, index, SoundSelectionSource.Click, e)));
-            builder.AddEventStopPropagationAttribute(4, "onclick", true);
-            builder.AddAttribute(5, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => RequestHistorySelectionAsync(entry, index, SoundSelectionSource.DoubleClick, e)));
-            builder.AddAttribute(6, "onmouseover", EventCallback.Factory.Create(this, () => OnHistoryRowMouseOver(entry)));
-            builder.AddAttribute(7, "onmouseout", EventCallback.Factory.Create(this, OnRowMouseOut));
-            builder.AddAttribute(8, "data-sound-id", sound.Id.ToString(CultureInfo.InvariantCulture));
-            var cellIndex = 9;
-            foreach (var col in _termColumns)
-            {
-                builder.OpenElement(cellIndex++, "div");
-                builder.AddAttribute(cellIndex++, "class", col.CssClass);
-                if (col.IsCover)
-                {
-                    builder.AddContent(cellIndex++, RenderCoverPreview(sound));
-                }
-                else if (col.IsWaveform)
-                {
-                    builder.AddContent(cellIndex++, RenderWaveformPreview(sound, col.Width, historyEntryId: entry.EntryId));
+                    builder.AddContent(cellIndex++, RenderWaveformPreview(sound, col.Width, row.Index, null));
                 }
                 else
                 {
@@ -340,6 +297,9 @@ public partial class MainList : ComponentBase, IAsyncDisposable
         });
         await InvokeAsync(StateHasChanged);
     }
+    /// <summary>Ctrl, or Cmd (MetaKey) on a Mac, toggles a row in the multi-selection.</summary>
+    private static bool IsSelectionModifierPressed(MouseEventArgs? args) => (args?.CtrlKey ?? false) || (args?.MetaKey ?? false);
+
     private async Task<bool> ApplyHistoryMultiSelectionAsync(PlaybackHistoryEntry entry, int index, MouseEventArgs args)
     {
         var shift = args.ShiftKey;
@@ -687,7 +647,7 @@ public partial class MainList : ComponentBase, IAsyncDisposable
             return false;
         }
 
-        await using var context = await DataGo.ContextBlock.CreateDbContextAsync();
+        await using var context = new AppDbContext();
         var rows = await context.Sounds.AsNoTracking()
             .Where(sound => ids.Contains(sound.Id))
             .Select(sound => new
@@ -716,8 +676,8 @@ public partial class MainList : ComponentBase, IAsyncDisposable
             // copy as out of date.
             var stateChanged = _loadedSoundById.TryGetValue(id, out currentSound)
                 && (currentSound.WaveformPreviewStatus != persistedState.WaveformPreviewStatus
-                    || !NullableDateTimeEquals(currentSound.WaveformPreviewUpdatedAt, persistedState.WaveformPreviewUpdatedAt)
-                    || !IsSameContentPreview(currentPreview, persistedPreview));
+                    || !Nullable.Equals(currentSound.WaveformPreviewUpdatedAt, persistedState.WaveformPreviewUpdatedAt)
+                    || !currentPreview.AsSpan().SequenceEqual(persistedPreview));
             // A Ready preview the database has but memory lacks is reloaded even when status and
             // timestamp match.
             var shouldReloadContent = persistedState.WaveformPreviewStatus == WaveformPreviewStatus.Ready
@@ -737,16 +697,11 @@ public partial class MainList : ComponentBase, IAsyncDisposable
             }
 
             _loadedSoundById.TryGetValue(id, out var loadedSound);
-            if (loadedSound is null)
+            if (loadedSound is null
+                && _listPageCacheIndexBySoundId.TryGetValue(id, out var cachedIndex)
+                && _listPageCacheByIndex.TryGetValue(cachedIndex, out var cachedRow))
             {
-                for (var i = 0; i < _sounds.Count; i++)
-                {
-                    if (_sounds[i]?.Id == id)
-                    {
-                        loadedSound = _sounds[i];
-                        break;
-                    }
-                }
+                loadedSound = cachedRow.Sound;
             }
 
             if (loadedSound is null)

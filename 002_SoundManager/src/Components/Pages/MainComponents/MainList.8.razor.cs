@@ -93,7 +93,7 @@ public partial class MainList : ComponentBase, IAsyncDisposable
             // released with false.
             if (_skeletonPaintCompletion == paintCompletion && transitionVersion == _skeletonPaintTransitionVersion)
             {
-                CompletePendingSkeletonPaint(completed: true);
+                CompletePendingSkeletonPaint(painted: true);
             }
             else
             {

@@ -156,8 +156,8 @@ public partial class MainList : IAsyncDisposable
                 // preventDefault stops a text selection from starting while dragging; stopping
                 // propagation of mousedown and click keeps a resize from also triggering the
                 // header's sort click.
-                builder.AddAttribute(17, "onmousedown:preventDefault", true);
-                builder.AddAttribute(18, "onmousedown:stopPropagation", true);
+                builder.AddEventPreventDefaultAttribute(17, "onmousedown", true);
+                builder.AddEventStopPropagationAttribute(18, "onmousedown", true);
                 builder.AddEventStopPropagationAttribute(19, "onclick", true);
                 builder.CloseElement();
             }
@@ -450,23 +450,23 @@ public partial class MainList : IAsyncDisposable
         // and is dropped. Only columns that have a SortField can be sorted.
         return item.Title switch
         {
-            "封面" => new TermColumn(item.Id, item.Title, "col-cover", width, 48, IsCover: true),
-            "文件名" => new TermColumn(item.Id, item.Title, "col-name", width, 140, IsName: true, SortField: nameof(SoundManager.Model.Sound.Name)),
-            "波形" => new TermColumn(item.Id, item.Title, "col-waveform", width, 120, IsWaveform: true),
-            "类型" => new TermColumn(item.Id, item.Title, "col-type", width, 72, SortField: nameof(SoundManager.Model.Sound.Format)),
-            "大小" => new TermColumn(item.Id, item.Title, "col-size", width, 72, SortField: nameof(SoundManager.Model.Sound.Size)),
-            "时长" => new TermColumn(item.Id, item.Title, "col-duration", width, 72, SortField: nameof(SoundManager.Model.Sound.Duration)),
-            "采样速率" => new TermColumn(item.Id, item.Title, "col-samplerate", width, 72, SortField: nameof(SoundManager.Model.Sound.SampleRate)),
-            "位深" => new TermColumn(item.Id, item.Title, "col-bit", width, 72, SortField: nameof(SoundManager.Model.Sound.SampleBit)),
-            "声道" => new TermColumn(item.Id, item.Title, "col-channels", width, 72, SortField: nameof(SoundManager.Model.Sound.Channels)),
+            "封面" => new TermColumn(item.Id, item.Title, "col-cover", width, 48, isCover: true),
+            "文件名" => new TermColumn(item.Id, item.Title, "col-name", width, 140, isName: true, sortField: nameof(SoundManager.Model.Sound.Name)),
+            "波形" => new TermColumn(item.Id, item.Title, "col-waveform", width, 120, isWaveform: true),
+            "类型" => new TermColumn(item.Id, item.Title, "col-type", width, 72, sortField: nameof(SoundManager.Model.Sound.Format)),
+            "大小" => new TermColumn(item.Id, item.Title, "col-size", width, 72, sortField: nameof(SoundManager.Model.Sound.Size)),
+            "时长" => new TermColumn(item.Id, item.Title, "col-duration", width, 72, sortField: nameof(SoundManager.Model.Sound.Duration)),
+            "采样速率" => new TermColumn(item.Id, item.Title, "col-samplerate", width, 72, sortField: nameof(SoundManager.Model.Sound.SampleRate)),
+            "位深" => new TermColumn(item.Id, item.Title, "col-bit", width, 72, sortField: nameof(SoundManager.Model.Sound.SampleBit)),
+            "声道" => new TermColumn(item.Id, item.Title, "col-channels", width, 72, sortField: nameof(SoundManager.Model.Sound.Channels)),
             "专辑" => new TermColumn(item.Id, item.Title, "col-album", width, 100),
             "作者" => new TermColumn(item.Id, item.Title, "col-artists", width, 100),
             "标题" => new TermColumn(item.Id, item.Title, "col-title", width, 120),
             "副标题" => new TermColumn(item.Id, item.Title, "col-subtitle", width, 120),
             "描述" => new TermColumn(item.Id, item.Title, "col-comment", width, 140),
             "所属音效库" => new TermColumn(item.Id, item.Title, "col-library-root", width, 120),
-            "创建时间" => new TermColumn(item.Id, item.Title, "col-created", width, 120, SortField: nameof(SoundManager.Model.Sound.CreationTime)),
-            "修改时间" => new TermColumn(item.Id, item.Title, "col-modified", width, 120, SortField: nameof(SoundManager.Model.Sound.LastWriteTime)),
+            "创建时间" => new TermColumn(item.Id, item.Title, "col-created", width, 120, sortField: nameof(SoundManager.Model.Sound.CreationTime)),
+            "修改时间" => new TermColumn(item.Id, item.Title, "col-modified", width, 120, sortField: nameof(SoundManager.Model.Sound.LastWriteTime)),
             _ => null
         };
     }

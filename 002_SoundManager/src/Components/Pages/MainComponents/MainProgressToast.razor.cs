@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using SoundManager.Components.Models;
 
 namespace SoundManager.Components.Pages.MainComponents;
 

@@ -19,7 +19,6 @@ using Protocol;
 using SoundManager.Systems;
 using SoundManager.DB;
 using SoundManager.Windows;
-using WatermarkEditor;
 
 namespace SoundManager.Components.Pages.MainComponents
 {
