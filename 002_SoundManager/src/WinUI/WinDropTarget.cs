@@ -88,7 +88,7 @@ public class WinDropTarget : IDropTarget
             return;
 
         bool isInTree = UpdateDragState(pt, true);
-        pdwEffect = isInTree ? (uint)DROPEFFECT.DROPEFFECT_COPY : 0;
+        pdwEffect = isInTree ? (uint)DropEffect.Copy : 0;
     }
 
     public void DragOver(uint grfKeyState, long pt, ref uint pdwEffect)
@@ -97,7 +97,7 @@ public class WinDropTarget : IDropTarget
             return;
 
         bool isInTree = UpdateDragState(pt, true);
-        pdwEffect = isInTree ? (uint)DROPEFFECT.DROPEFFECT_COPY : 0;
+        pdwEffect = isInTree ? (uint)DropEffect.Copy : 0;
     }
 
     /// <summary>
@@ -123,7 +123,7 @@ public class WinDropTarget : IDropTarget
         }
 
         bool isInTree = UpdateDragState(pt, true);
-        pdwEffect = isInTree ? (uint)DROPEFFECT.DROPEFFECT_COPY : 0;
+        pdwEffect = isInTree ? (uint)DropEffect.Copy : 0;
         if (!isInTree)
         {
             onDragInOut?.Invoke(false);
@@ -140,7 +140,7 @@ public class WinDropTarget : IDropTarget
 
         FORMATETC fmtetc = new FORMATETC
         {
-            cfFormat = (short)CLIPFORMAT.CF_HDROP,
+            cfFormat = (short)ClipboardFormat.CF_HDROP,
             dwAspect = DVASPECT.DVASPECT_CONTENT,
             tymed = TYMED.TYMED_HGLOBAL
         };
