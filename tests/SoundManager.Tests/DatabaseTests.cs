@@ -22,6 +22,8 @@ public class DatabaseTests
         db.SaveChanges();
         db.EnsureFtsTable();
         db.RebuildSoundFtsIndex();
+        // Written past SoundLibrarySystem, which cleans the list cache on its own changes.
+        SoundSearchSystem.CleanCache();
         return sounds;
     }
 

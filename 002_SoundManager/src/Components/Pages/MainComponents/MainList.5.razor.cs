@@ -230,7 +230,7 @@ public partial class MainList : ComponentBase, IAsyncDisposable
     {
         var sound = row.Sound;
         CancelHoverTrigger();
-        if (!await ApplyMultiSelectionAsync(row, args))
+        if (!await ApplySoundRowSelectionAsync(row, args))
         {
             return;
         }
@@ -244,7 +244,7 @@ public partial class MainList : ComponentBase, IAsyncDisposable
     private async Task RequestHistorySelectionAsync(PlaybackHistoryEntry entry, int index, SoundSelectionSource source, MouseEventArgs args)
     {
         CancelHoverTrigger();
-        if (!await ApplyHistoryMultiSelectionAsync(entry, index, args))
+        if (!await ApplyHistoryRowSelectionAsync(entry, index, args))
         {
             return;
         }
