@@ -1,0 +1,59 @@
+using Bunit;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using SoundManager.Components.Pages;
+using SoundManager.DB;
+using SoundManager.Model;
+using SoundManager.Systems;
+
+namespace SoundManager.Tests;
+
+/// <summary>The main page's own wiring between its components, with the app's services.</summary>
+[Collection("app")]
+public class MainPageTests : IDisposable
+{
+    private readonly BunitContext _context = new();
+
+    public MainPageTests()
+    {
+        _ = TestApp.Instance;
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var app = IPlatformApplication.Current!.Services;
+        foreach (var type in new[]
+        {
+            typeof(PlaybackHistoryService), typeof(SettingsService), typeof(AppStateService), typeof(IFolderLauncher),
+            typeof(IExportDragService), typeof(ISourceFileDragService), typeof(ExportManager), typeof(IFileClipboardService),
+            typeof(Systems.SoundSystem.Waveform.IMainWaveformService), typeof(IWaveformPreviewService),
+        })
+        {
+            _context.Services.AddSingleton(type, _ => app.GetRequiredService(type));
+        }
+        // The page's components find their window through MainWindow.Instance.
+        TestApp.OnUi(() => { new MainWindow().Show(); return true; }).Wait();
+    }
+
+    public void Dispose()
+    {
+        _context.Dispose();
+        TestApp.OnUi(() => { MainWindow.Instance?.Close(); return true; }).Wait();
+    }
+
+    [Fact]
+    public async Task FolderSelectionFillsTheListAndTheRemoveToastRemovesTheLibrary()
+    {
+        var sounds = DatabaseTests.AddSounds("p1.wav", "p2.wav");
+        var folderId = sounds[0].SoundFolderId;
+        var page = _context.Render<Main>();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("[data-folder-id]")), TimeSpan.FromSeconds(10));
+
+        await page.InvokeAsync(() => page.FindAll($"[data-folder-id='{folderId}']")[0].Click());
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("[data-sound-id]").Count), TimeSpan.FromSeconds(10));
+
+        // Remove the library through its confirm toast, confirmed with the Y shortcut.
+        await page.InvokeAsync(() => page.FindAll($"[data-folder-id='{folderId}']")[0].TriggerEvent("oncontextmenu", new MouseEventArgs()));
+        await page.InvokeAsync(() => page.Find(".context-menu-item").Click());
+        page.WaitForAssertion(() => Assert.Contains(LKeys.L("确定从库中移除此音效库吗？"), page.Markup), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.Find(".main-page").KeyDown(new KeyboardEventArgs { Key = "y", Code = "KeyY" }));
+        TestApp.WaitFor(() => { using var db = new AppDbContext(); return !db.SoundFolders.Any(f => f.Id == folderId); });
+    }
+}
