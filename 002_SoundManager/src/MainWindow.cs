@@ -27,11 +27,103 @@ public class MainWindow : WindowBase<MainWindow, MainPage>
 
     public void SetExportDragInProgress(bool inProgress) => IsExportDragInProgress = inProgress;
 
+    private FileDropListener? fileDropListener;
+    private bool pendingFileTreeDrop;
+    private Rect fileTreeBounds;
+    private double jsDevicePixelRatio = 1;
+
     protected override void InitPage()
     {
         base.InitPage();
         page.Init(window, DefaultNavigateTo);
     }
+
+    /// <summary>Listens for folders dropped on the window once it exists.</summary>
+    protected override void OnWindowCreated(object sender, EventArgs e)
+    {
+        base.OnWindowCreated(sender, e);
+        try
+        {
+            fileDropListener = new FileDropListener();
+            fileDropListener.Init(window, OnFilesDropped, isIn => CurrentMainDirectory?.OnDragInOut?.Invoke(isIn));
+        }
+        catch (Exception ex)
+        {
+            // The drop target is the OS's; where it cannot be registered the window goes on without it.
+            Log.Info($"File drop listener failed to start: {ex.Message}");
+            fileDropListener = null;
+        }
+    }
+
+    protected override void OnWindowDestroy(object sender, EventArgs e)
+    {
+        try
+        {
+            fileDropListener?.Destroy();
+        }
+        catch (Exception ex)
+        {
+            Log.Info($"File drop listener failed to stop: {ex.Message}");
+        }
+        fileDropListener = null;
+        base.OnWindowDestroy(sender, e);
+    }
+
+    /// <summary>The next dropped files were dropped on the folder tree.</summary>
+    public void MarkPendingFileTreeDrop() => pendingFileTreeDrop = true;
+
+    /// <summary>Folders dropped on the folder tree are imported as libraries, one after another.</summary>
+    private void OnFilesDropped(List<string> files)
+    {
+        if (!pendingFileTreeDrop)
+            return;
+        pendingFileTreeDrop = false;
+        MainThread.BeginInvokeOnMainThread(async () =>
+        {
+            foreach (var folder in files.Where(Directory.Exists))
+                await CheckExistsAddLibrary(folder);
+        });
+    }
+
+    /// <summary>The folder tree's box in the page (CSS pixels) and the page's device pixel ratio.</summary>
+    public void SetFileTreeBounds(Rect bounds, double devicePixelRatio)
+    {
+        fileTreeBounds = bounds;
+        jsDevicePixelRatio = devicePixelRatio > 0 ? devicePixelRatio : 1;
+    }
+
+    /// <summary>
+    /// Whether a screen point (physical pixels) lies on the folder tree. The point is made
+    /// relative to the window, then tried as page pixels unscaled, scaled by the page's device
+    /// pixel ratio and scaled by the display density, since which one the OS reports varies.
+    /// </summary>
+    public FileTreeHitTestResult GetFileTreeHitTest(double x, double y)
+    {
+        double nativeScale = DeviceDisplay.Current.MainDisplayInfo.Density is > 0 and var density ? density : 1;
+        double clientX = x - WindowX * nativeScale;
+        double clientY = y - WindowY * nativeScale;
+        var result = new FileTreeHitTestResult
+        {
+            ScreenX = x,
+            ScreenY = y,
+            ClientX = clientX,
+            ClientY = clientY,
+            JsDpr = jsDevicePixelRatio,
+            NativeDpiScale = nativeScale,
+            NoScaleX = clientX,
+            NoScaleY = clientY,
+            JsDprX = clientX / jsDevicePixelRatio,
+            JsDprY = clientY / jsDevicePixelRatio,
+            NativeDpiX = clientX / nativeScale,
+            NativeDpiY = clientY / nativeScale,
+        };
+        result.NoScaleHit = fileTreeBounds.Contains(result.NoScaleX, result.NoScaleY);
+        result.JsDprHit = fileTreeBounds.Contains(result.JsDprX, result.JsDprY);
+        result.NativeDpiHit = fileTreeBounds.Contains(result.NativeDpiX, result.NativeDpiY);
+        return result;
+    }
+
+    public bool IsPointInFileTree(double x, double y) => GetFileTreeHitTest(x, y).Hit;
 
     private static AppStateService? AppState => IPlatformApplication.Current?.Services.GetService<AppStateService>();
 

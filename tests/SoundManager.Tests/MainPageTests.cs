@@ -57,3 +57,26 @@ public class MainPageTests : IDisposable
         TestApp.WaitFor(() => { using var db = new AppDbContext(); return !db.SoundFolders.Any(f => f.Id == folderId); });
     }
 }
+
+[Collection("app")]
+public class FileTreeHitTests
+{
+    [Fact]
+    public async Task APointHitsTheFolderTreeAsPagePixelsOrScaledByTheDevicePixelRatio()
+    {
+        _ = TestApp.Instance;
+        var (unscaled, scaled, outside) = await TestApp.OnUi(() =>
+        {
+            var window = new MainWindow();
+            window.Show();
+            window.SetWindowPosition(100, 50);
+            window.SetFileTreeBounds(new Rect(0, 40, 200, 500), 2);
+            var result = (window.GetFileTreeHitTest(100 + 150, 50 + 300), window.GetFileTreeHitTest(100 + 390, 50 + 900), window.GetFileTreeHitTest(100 + 450, 50 + 300));
+            window.Close();
+            return result;
+        });
+        Assert.True(unscaled.NoScaleHit);
+        Assert.True(scaled.Hit && !scaled.NoScaleHit && scaled.JsDprHit);
+        Assert.False(outside.Hit);
+    }
+}

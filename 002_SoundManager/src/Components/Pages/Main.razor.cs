@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using SoundManager.Components.Pages.MainComponents;
 using SoundManager.Model;
 using SoundManager.Systems;
@@ -21,12 +22,15 @@ namespace SoundManager.Components.Pages
         [Inject] private SettingsService SettingsService { get; set; } = null!;
         [Inject] private AppStateService AppStateService { get; set; } = null!;
         [Inject] private IFolderLauncher FolderLauncher { get; set; } = null!;
+        [Inject] private IJSRuntime JS { get; set; } = null!;
 
         private readonly ShortcutManager _shortcuts = new();
         private MainTabBar? _tabBar;
         private MainDirectory? _directory;
         private MainList? _list;
         private MainContent? _content;
+        private ElementReference _directoryRef;
+        private DotNetObjectReference<Main>? _dotNetRef;
 
         private int _currentFolderId;
         private Sound? _sound;
@@ -94,6 +98,7 @@ namespace SoundManager.Components.Pages
             builder.OpenElement(20, "div");
             builder.AddAttribute(21, "class", "main-directory");
             builder.AddAttribute(22, "style", "min-width:0;min-height:0;overflow:hidden;");
+            builder.AddElementReferenceCapture(84, value => _directoryRef = value);
             builder.OpenComponent<MainDirectory>(23);
             builder.AddComponentParameter(24, nameof(MainDirectory.OnFolderSelected), EventCallback.Factory.Create<int>(this, OnFolderSelectedAsync));
             builder.AddComponentParameter(25, nameof(MainDirectory.OnToggleCollapse), EventCallback.Factory.Create(this, ToggleDirectory));
@@ -181,11 +186,22 @@ namespace SoundManager.Components.Pages
             builder.CloseElement();
         }
 
-        protected override void OnAfterRender(bool firstRender)
+        protected override async Task OnAfterRenderAsync(bool firstRender)
         {
             // A progress report waiting for its message to be painted may go on now.
             _progress.RenderedCompletion?.TrySetResult();
+            if (firstRender)
+            {
+                _dotNetRef = DotNetObjectReference.Create(this);
+                var module = await JS.InvokeAsync<IJSObjectReference>("import", "/js/Main.js");
+                await module.InvokeVoidAsync("observeFileTree", _directoryRef, _dotNetRef);
+            }
         }
+
+        /// <summary>The folder tree's box, for the window's drop-in hit test.</summary>
+        [JSInvokable]
+        public void OnFileTreeRectChanged(double left, double top, double width, double height, double devicePixelRatio) =>
+            WindowBase<MainWindow, MainPage>.Instance?.SetFileTreeBounds(new Rect(left, top, width, height), devicePixelRatio);
 
         private async Task OnSearchChanged(SearchFilter filter)
         {
@@ -406,6 +422,7 @@ namespace SoundManager.Components.Pages
 
         public async ValueTask DisposeAsync()
         {
+            _dotNetRef?.Dispose();
             if (_content is not null)
                 await _content.DisposeAudioAsync();
             if (WindowBase<MainWindow, MainPage>.Instance is { } mainWindow && mainWindow.CurrentMain == this)
