@@ -22,14 +22,14 @@ public class MainListTests : IDisposable
 
     public void Dispose() => _context.Dispose();
 
-    private IRenderedComponent<MainList> Render(List<SoundSelectionRequest> requests, Action? onLimit = null)
+    private IRenderedComponent<MainList> Render(List<SoundSelectionRequest> requests, Action? onLimit = null, int count = 4)
     {
-        var sounds = DatabaseTests.AddSounds("a.wav", "b.wav", "c.wav", "d.wav");
+        var sounds = DatabaseTests.AddSounds(Enumerable.Range(0, count).Select(i => $"{(char)('a' + i % 26)}{i / 26:D3}.wav").ToArray());
         var list = _context.Render<MainList>(p => p
             .Add(l => l.OnSoundSelectionRequested, (SoundSelectionRequest r) => requests.Add(r))
             .Add(l => l.OnSelectionLimitReached, () => onLimit?.Invoke()));
         list.InvokeAsync(() => list.Instance.SetFolderAsync(sounds[0].SoundFolderId)).Wait();
-        list.WaitForAssertion(() => Assert.Equal(4, list.FindAll("[data-sound-id]").Count), TimeSpan.FromSeconds(10));
+        list.WaitForAssertion(() => Assert.Equal(Math.Min(count, 4), Math.Min(4, list.FindAll("[data-sound-id]").Count)), TimeSpan.FromSeconds(10));
         return list;
     }
 
@@ -47,7 +47,7 @@ public class MainListTests : IDisposable
 
         Click(list, 0);
         Assert.Equal(SoundSelectionSource.Click, requests.Last().Source);
-        Assert.Equal("a.wav", requests.Last().Sound!.Name);
+        Assert.Equal("a000.wav", requests.Last().Sound!.Name);
 
         Click(list, 2, shift: true);
         list.WaitForAssertion(() => Assert.Equal(3, Selected(list)));
@@ -76,5 +76,21 @@ public class MainListTests : IDisposable
         var saved = new SettingsService().GetAudioTermItems();
         Assert.Equal(140, saved.Single(item => item.Id == name.Id).Width);
         Assert.Equal(other.Width, saved.Single(item => item.Id == other.Id).Width);
+    }
+
+    [Fact]
+    public void ARangePastTheSelectionLimitIsRefused()
+    {
+        int limitReached = 0;
+        var list = Render([], () => limitReached++, count: 130);
+
+        Click(list, 0);
+        Click(list, 110, shift: true);
+        Assert.Equal(1, limitReached);
+        list.WaitForAssertion(() => Assert.Equal(1, Selected(list)));
+
+        Click(list, 99, shift: true);
+        list.WaitForAssertion(() => Assert.Equal(100, Selected(list)));
+        Assert.Equal(1, limitReached);
     }
 }
