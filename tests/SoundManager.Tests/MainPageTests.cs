@@ -56,6 +56,35 @@ public class MainPageTests : IDisposable
         await page.InvokeAsync(() => page.Find(".main-page").KeyDown(new KeyboardEventArgs { Key = "y", Code = "KeyY" }));
         TestApp.WaitFor(() => { using var db = new AppDbContext(); return !db.SoundFolders.Any(f => f.Id == folderId); });
     }
+
+    [Fact]
+    public async Task SearchSelectAndPlayGoThroughThePage()
+    {
+        var sounds = DatabaseTests.AddSounds("Wind Gust.wav", "Wind Howl.wav", "Rain Drop.wav");
+        foreach (var (sound, i) in sounds.Select((s, i) => (s, i)))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(sound.GetFullPath())!);
+            File.Copy(AudioTests.Tone($"page{i}.wav", seconds: 0.3), sound.GetFullPath(), true);
+        }
+        var folderId = sounds[0].SoundFolderId;
+        var page = _context.Render<Main>();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll($"[data-folder-id='{folderId}']")), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.FindAll($"[data-folder-id='{folderId}']")[0].Click());
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("[data-sound-id]").Count), TimeSpan.FromSeconds(10));
+
+        var tabBar = page.FindComponent<Components.Pages.MainComponents.MainTabBar>();
+        await page.InvokeAsync(() => tabBar.Instance.OnSearchNativeKeyDown("Enter", "wind"));
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("[data-sound-id]").Count), TimeSpan.FromSeconds(10));
+
+        await page.InvokeAsync(() => page.FindAll("[data-sound-id]")[1].Click());
+        var content = page.FindComponent<Components.Pages.MainComponents.MainContent>();
+        page.WaitForAssertion(() => Assert.Equal("Wind Howl.wav", content.Instance.Sound?.Name), TimeSpan.FromSeconds(10));
+
+        await page.InvokeAsync(() => content.Instance.TogglePlayPauseFromShortcutAsync());
+        var history = IPlatformApplication.Current!.Services.GetRequiredService<PlaybackHistoryService>();
+        TestApp.WaitFor(() => history.GetSnapshot().Any(e => e.Sound!.Id == sounds[1].Id));
+        await content.Instance.DisposeAudioAsync();
+    }
 }
 
 [Collection("app")]
