@@ -32,7 +32,15 @@ public sealed class SystemFolderLauncher : IFolderLauncher
             Arguments = $"\"{folderPath}\"",
             UseShellExecute = true
         };
-        System.Diagnostics.Process.Start(startInfo);
+        try
+        {
+            System.Diagnostics.Process.Start(startInfo);
+        }
+        catch (Exception ex)
+        {
+            // Where Explorer cannot be started the folder stays closed; the app goes on.
+            Log.Info($"Open folder failed, path:{folderPath}, reason:{ex.Message}");
+        }
         return Task.CompletedTask;
     }
 }

@@ -61,3 +61,14 @@ public class ExportDragTests
         Assert.True(File.Exists(a) && File.Exists(b));
     }
 }
+
+[Collection("app")]
+public class FolderLauncherTests
+{
+    [Fact]
+    public async Task OpeningAFolderWithoutExplorerFailsQuietly()
+    {
+        _ = TestApp.Instance;
+        await new SystemFolderLauncher().OpenFolderAsync(TestApp.DataRoot);
+    }
+}
