@@ -85,6 +85,38 @@ public class MainPageTests : IDisposable
         TestApp.WaitFor(() => history.GetSnapshot().Any(e => e.Sound!.Id == sounds[1].Id));
         await content.Instance.DisposeAudioAsync();
     }
+
+    [Fact]
+    public async Task KeyboardShortcutsStepPlayAndShowTheHistory()
+    {
+        var sounds = DatabaseTests.AddSounds("k1.wav", "k2.wav", "k3.wav");
+        foreach (var (sound, i) in sounds.Select((s, i) => (s, i)))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(sound.GetFullPath())!);
+            File.Copy(AudioTests.Tone($"key{i}.wav", seconds: 0.3), sound.GetFullPath(), true);
+        }
+        var folderId = sounds[0].SoundFolderId;
+        var page = _context.Render<Main>();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll($"[data-folder-id='{folderId}']")), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.FindAll($"[data-folder-id='{folderId}']")[0].Click());
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("[data-sound-id]").Count), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.FindAll("[data-sound-id]")[0].Click());
+        var content = page.FindComponent<Components.Pages.MainComponents.MainContent>();
+
+        Task Key(string key, string code) => page.InvokeAsync(() => page.Find(".main-page").KeyDown(new KeyboardEventArgs { Key = key, Code = code }));
+        await Key("ArrowDown", "ArrowDown");
+        page.WaitForAssertion(() => Assert.Equal("k2.wav", content.Instance.Sound?.Name), TimeSpan.FromSeconds(10));
+        await Key("ArrowUp", "ArrowUp");
+        page.WaitForAssertion(() => Assert.Equal("k1.wav", content.Instance.Sound?.Name), TimeSpan.FromSeconds(10));
+
+        await Key(" ", "Space");
+        var history = IPlatformApplication.Current!.Services.GetRequiredService<PlaybackHistoryService>();
+        TestApp.WaitFor(() => history.GetSnapshot().Any(e => e.Sound!.Id == sounds[0].Id));
+
+        await Key("h", "KeyH");
+        page.WaitForAssertion(() => Assert.True(page.FindComponent<Components.Pages.MainComponents.MainList>().Instance.IsHistoryMode), TimeSpan.FromSeconds(10));
+        await content.Instance.DisposeAudioAsync();
+    }
 }
 
 [Collection("app")]
