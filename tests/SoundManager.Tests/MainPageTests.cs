@@ -117,6 +117,23 @@ public class MainPageTests : IDisposable
         page.WaitForAssertion(() => Assert.True(page.FindComponent<Components.Pages.MainComponents.MainList>().Instance.IsHistoryMode), TimeSpan.FromSeconds(10));
         await content.Instance.DisposeAudioAsync();
     }
+
+    [Fact]
+    public async Task MoreSettingsAreKeptAndRestoredToTheirDefaults()
+    {
+        var page = _context.Render<Main>();
+        var tabBar = page.FindComponent<Components.Pages.MainComponents.MainTabBar>();
+        await page.InvokeAsync(() => tabBar.Instance.OpenMoreSettingsFromShortcutAsync());
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".fieldSelect")), TimeSpan.FromSeconds(10));
+
+        await page.InvokeAsync(() => page.FindAll(".fieldSelect")[0].Click());
+        await page.InvokeAsync(() => page.FindAll(".fieldMenuItem")[0].Click());
+        Assert.Equal("鼠标单击播放", new SettingsService().GetTriggerPlayMode());
+        page.WaitForAssertion(() => Assert.Equal("鼠标单击播放", page.FindComponent<Components.Pages.MainComponents.MainList>().Instance.TriggerPlayMode));
+
+        await page.InvokeAsync(() => page.Find(".termActionButton").Click());
+        page.WaitForAssertion(() => Assert.Equal("鼠标双击播放", new SettingsService().GetTriggerPlayMode()), TimeSpan.FromSeconds(10));
+    }
 }
 
 [Collection("app")]
