@@ -1,5 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SoundManager.Components.Pages;
 using SoundManager.DB;
@@ -133,6 +134,34 @@ public class MainPageTests : IDisposable
 
         await page.InvokeAsync(() => page.Find(".termActionButton").Click());
         page.WaitForAssertion(() => Assert.Equal("鼠标双击播放", new SettingsService().GetTriggerPlayMode()), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task ImportingAFolderAgainAsksWhetherToReplaceIt()
+    {
+        var folder = Directory.CreateTempSubdirectory("soundmanager-import-").FullName;
+        File.Copy(AudioTests.Tone("imp.wav", seconds: 0.2), Path.Combine(folder, "Import Me.wav"));
+        var page = _context.Render<Main>();
+        var window = MainWindow.Instance!;
+        // Read with a context of its own: the import works on the app's shared one meanwhile.
+        List<int> Libraries()
+        {
+            using var db = new AppDbContext();
+            return db.SoundLibraries.Include(l => l.RootFolder).AsEnumerable()
+                .Where(l => l.RootFolder?.ParentId == null && l.RootFolder?.Name.TrimEnd('/') == folder).Select(l => l.Id).ToList();
+        }
+
+        await page.InvokeAsync(() => window.CheckExistsAddLibrary(folder));
+        var first = Assert.Single(Libraries());
+
+        await page.InvokeAsync(() => window.CheckExistsAddLibrary(folder));
+        page.WaitForAssertion(() => Assert.Contains(LKeys.L("此音效库已存在，要覆盖吗？"), page.Markup), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.Find(".main-page").KeyDown(new KeyboardEventArgs { Key = "n", Code = "KeyN" }));
+        Assert.Equal([first], Libraries());
+
+        await page.InvokeAsync(() => window.CheckExistsAddLibrary(folder));
+        await page.InvokeAsync(() => page.Find(".main-page").KeyDown(new KeyboardEventArgs { Key = "y", Code = "KeyY" }));
+        TestApp.WaitFor(() => Libraries() is [var replaced] && replaced != first);
     }
 }
 
