@@ -203,11 +203,10 @@ namespace SoundManager.Components.Pages
         public void OnFileTreeRectChanged(double left, double top, double width, double height, double devicePixelRatio) =>
             WindowBase<MainWindow, MainPage>.Instance?.SetFileTreeBounds(new Rect(left, top, width, height), devicePixelRatio);
 
-        private async Task OnSearchChanged(SearchFilter filter)
+        private void OnSearchChanged(SearchFilter filter)
         {
             _searchFilter = filter;
             _list?.SetSearchFilter(filter);
-            await Task.CompletedTask;
         }
 
         private void OnSortChanged(SoundSortState state)
