@@ -189,7 +189,9 @@ public static class WaveformPreviewBackgroundQueue
     {
         try
         {
-            AppDbContext context = AppDbContext.Instance;
+            // A context of its own, like FetchPendingSmallPreviewIds: this runs on the background
+            // worker, and the shared instance is not safe to use from two threads at once.
+            using AppDbContext context = new();
             HashSet<int> largeIds = [];
             foreach (int[] currentChunk in soundIds.Chunk(500))
             {
