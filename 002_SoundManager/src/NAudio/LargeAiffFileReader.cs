@@ -9,17 +9,12 @@ namespace SoundManager.NAudio
     /// Reads AIFF and uncompressed AIFF-C ('NONE' big-endian, 'sowt' little-endian) PCM files; the
     /// big-endian samples are turned little-endian as they are read.
     /// </summary>
-    public class LargeAiffFileReader : WaveStream
+    public class LargeAiffFileReader : DataChunkWaveStream
     {
-        private readonly Stream stream;
-        private readonly long dataStart;
-        private readonly long dataLength;
         private readonly bool bigEndian = true;
-        private readonly WaveFormat waveFormat;
 
-        public LargeAiffFileReader(string fileName)
+        public LargeAiffFileReader(string fileName) : base(fileName)
         {
-            stream = File.OpenRead(fileName);
             try
             {
                 var reader = new BinaryReader(stream, Encoding.ASCII, leaveOpen: true);
@@ -108,33 +103,9 @@ namespace SoundManager.NAudio
             return mantissa * Math.Pow(2, exponent - 16383 - 63);
         }
 
-        public override WaveFormat WaveFormat => waveFormat;
-
-        public override long Length => dataLength;
-
-        public override long Position
-        {
-            get => stream.Position - dataStart;
-            set
-            {
-                long position = Math.Clamp(value, 0, dataLength);
-                stream.Position = dataStart + position - position % waveFormat.BlockAlign;
-            }
-        }
-
         public override int Read(byte[] buffer, int offset, int count)
         {
-            int toRead = (int)Math.Min(count - count % waveFormat.BlockAlign, Math.Max(0, dataLength - Position));
-            int read = 0;
-            while (read < toRead)
-            {
-                int n = stream.Read(buffer, offset + read, toRead - read);
-                if (n == 0)
-                {
-                    break;
-                }
-                read += n;
-            }
+            int read = base.Read(buffer, offset, count);
             if (bigEndian)
             {
                 int bytesPerSample = waveFormat.BitsPerSample / 8;
@@ -144,15 +115,6 @@ namespace SoundManager.NAudio
                 }
             }
             return read;
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                stream.Dispose();
-            }
-            base.Dispose(disposing);
         }
     }
 }
