@@ -13,10 +13,10 @@ public class AudioTests
     public AudioTests() => _ = TestApp.Instance;
 
     /// <summary>A tone file: the left (or only) channel at frequency, a right channel at half amplitude.</summary>
-    internal static string Tone(string name, double seconds = 1, int channels = 2, int bits = 16, double frequency = 440)
+    internal static string Tone(string name, double seconds = 1, int channels = 2, int bits = 16, double frequency = 440, bool extensible = false)
     {
         var path = Path.Combine(Dir, name);
-        using var writer = new WaveFileWriter(path, new WaveFormat(44100, bits, channels));
+        using var writer = new WaveFileWriter(path, extensible ? new WaveFormatExtensible(44100, bits, channels) : new WaveFormat(44100, bits, channels));
         for (int i = 0; i < 44100 * seconds; i++)
         {
             float sample = (float)(0.5 * Math.Sin(2 * Math.PI * frequency * i / 44100));
@@ -135,7 +135,8 @@ public class AudioTests
     {
         string[] files =
         [
-            Tone("w16.wav"), Tone("w24.wav", bits: 24), Tone("mono.wav", channels: 1), Data("tone.mp3"), Data("tone.ogg"),
+            Tone("w16.wav"), Tone("w24.wav", bits: 24), Tone("mono.wav", channels: 1), Tone("x24.wav", bits: 24, extensible: true),
+            Data("tone.mp3"), Data("tone.ogg"),
         ];
         foreach (var file in files)
         {
