@@ -125,11 +125,12 @@ public static partial class BlazorWebViewServer
             var port = Environment.GetEnvironmentVariable("SOUNDMANAGER_PORT") is { Length: > 0 } p ? p : "5080";
             builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
             builder.Logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning);
-            // A window's page is one web view: when its browser page goes, its circuit goes with it.
+            // A window's page is one web view: when its browser page goes (closed, reloaded, left),
+            // its circuit goes with it. The page's leaving message ends the circuit; when the socket
+            // closes first, the circuit must still be held for a moment for that message to find it.
             builder.Services.AddServerSideBlazor(options =>
             {
-                options.DisconnectedCircuitMaxRetained = 0;
-                options.DisconnectedCircuitRetentionPeriod = TimeSpan.Zero;
+                options.DisconnectedCircuitRetentionPeriod = TimeSpan.FromSeconds(1);
                 options.DetailedErrors = true;
             });
             ForwardMauiServices(builder.Services, mauiProvider);
