@@ -29,6 +29,7 @@ namespace SoundManager.Components.Pages
         private MainDirectory? _directory;
         private MainList? _list;
         private MainContent? _content;
+        private ElementReference _pageRef;
         private ElementReference _directoryRef;
         private DotNetObjectReference<Main>? _dotNetRef;
 
@@ -76,6 +77,7 @@ namespace SoundManager.Components.Pages
             builder.AddAttribute(2, "tabindex", "0");
             builder.AddAttribute(3, "style", "display:flex;flex-direction:column;height:100vh;outline:none;background:#1d1d1d;color:#ddd;");
             builder.AddAttribute(4, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDownAsync));
+            builder.AddElementReferenceCapture(85, value => _pageRef = value);
 
             builder.OpenComponent<MainTabBar>(5);
             builder.AddComponentParameter(6, nameof(MainTabBar.CurrentFolderId), _currentFolderId);
@@ -161,6 +163,13 @@ namespace SoundManager.Components.Pages
             builder.CloseElement();
             builder.CloseElement();
 
+            // The toasts stand over the window, in its middle.
+            if (_toastVisible || _progressVisible)
+            {
+                builder.OpenElement(86, "div");
+                builder.AddAttribute(87, "style", "position:fixed;inset:0;z-index:200;display:flex;align-items:center;justify-content:center;gap:16px;background:rgba(0,0,0,0.4);");
+            }
+
             if (_toastVisible)
             {
                 builder.OpenComponent<MainToast>(72);
@@ -183,6 +192,9 @@ namespace SoundManager.Components.Pages
                 builder.CloseComponent();
             }
 
+            if (_toastVisible || _progressVisible)
+                builder.CloseElement();
+
             builder.CloseElement();
         }
 
@@ -195,6 +207,7 @@ namespace SoundManager.Components.Pages
                 _dotNetRef = DotNetObjectReference.Create(this);
                 var module = await JS.InvokeAsync<IJSObjectReference>("import", "/js/Main.js");
                 await module.InvokeVoidAsync("observeFileTree", _directoryRef, _dotNetRef);
+                await module.InvokeVoidAsync("forwardWindowKeys", _pageRef);
             }
         }
 

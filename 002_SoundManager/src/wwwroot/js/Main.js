@@ -10,3 +10,11 @@ export function observeFileTree(element, dotNetRef) {
     window.addEventListener('resize', report);
     report();
 }
+
+// Keys pressed while the focus is outside the page (on the body, once a chosen menu item is gone)
+// reach the page's shortcut handler too.
+export function forwardWindowKeys(page) {
+    document.addEventListener('keydown', e => {
+        if (page instanceof Element && !page.contains(e.target)) page.dispatchEvent(new KeyboardEvent('keydown', e));
+    });
+}

@@ -509,6 +509,7 @@ namespace SoundManager.Components.Pages.MainComponents
             }
 
             builder.CloseElement();
+            builder.AddMarkupContent(116, "\r\n<link href=\"css/MainList.css\" rel=\"stylesheet\">");
         }
 
         [Parameter]
