@@ -163,6 +163,25 @@ public class MainPageTests : IDisposable
         await page.InvokeAsync(() => page.Find(".main-page").KeyDown(new KeyboardEventArgs { Key = "y", Code = "KeyY" }));
         TestApp.WaitFor(() => Libraries() is [var replaced] && replaced != first);
     }
+
+    [Fact]
+    public async Task TheLanguageChosenInTheTabBarRedrawsTheListHeaders()
+    {
+        var before = LocalizationSystem.currentLanguage;
+        var page = _context.Render<Main>();
+        try
+        {
+            await page.InvokeAsync(() => page.FindAll(".tabBarMenuButton")[1].Click());
+            await page.InvokeAsync(() => page.FindAll(".tabBarSubMenuItem")[0].Click());
+            await page.InvokeAsync(() => page.FindAll(".languageOption")[2].Click());
+            page.WaitForAssertion(() => Assert.Equal("ファイル名", page.Find(".sound-header-cell.col-name").TextContent), TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            LocalizationSystem.SetLanguage(before);
+            IPlatformApplication.Current!.Services.GetRequiredService<AppStateService>().SetLanguageType(before);
+        }
+    }
 }
 
 [Collection("app")]

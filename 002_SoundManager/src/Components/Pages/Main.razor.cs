@@ -65,7 +65,11 @@ namespace SoundManager.Components.Pages
             }
             _triggerPlayMode = SettingsService.GetTriggerPlayMode();
             _splitRatios = AppStateService.GetSplitRatios();
+            LocalizationSystem.OnSetLanguage += OnLanguageSet;
         }
+
+        /// <summary>The whole window redraws in the language just chosen.</summary>
+        private void OnLanguageSet(LanguageType language) => _ = InvokeAsync(StateHasChanged);
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -434,6 +438,7 @@ namespace SoundManager.Components.Pages
 
         public async ValueTask DisposeAsync()
         {
+            LocalizationSystem.OnSetLanguage -= OnLanguageSet;
             _dotNetRef?.Dispose();
             if (_content is not null)
                 await _content.DisposeAudioAsync();

@@ -1881,6 +1881,16 @@ namespace SoundManager.Components.Pages.MainComponents
                 builder.CloseElement();
                 builder.AddMarkupContent(107, "\r\n                ");
 
+                builder.OpenElement(315, "button");
+                builder.AddAttribute(316, "class", "tabBarSubMenuItem");
+                builder.AddAttribute(317, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenSearchGuide));
+                builder.AddMarkupContent(318, "<span class=\"tabBarSubMenuIcon tabBarSubMenuIcon--search-guide\" aria-hidden=\"true\"></span>\r\n                    ");
+                builder.OpenElement(319, "span");
+                builder.AddContent(320, LKeys.L("搜索指引"));
+                builder.CloseElement();
+                builder.CloseElement();
+                builder.AddMarkupContent(321, "\r\n                ");
+
                 builder.OpenElement(108, "button");
                 builder.AddAttribute(109, "class", "tabBarSubMenuItem");
                 builder.AddAttribute(110, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenVersionInfo));
