@@ -4,10 +4,14 @@
 // IApplication.CreateWindow, and honours Application.OpenWindow / CloseWindow / Quit. Each open
 // window gets a WindowHandler whose PlatformView is a Microsoft.UI.Xaml.Window stand-in, gets
 // Created / Activated (its page appears), and one console line with what it shows; a closing
-// window gets Destroying. Work for the UI runs on one thread.
+// window gets Destroying. A page's MAUI WebView gets a WebView2 stand-in that navigates (see
+// HostWebViewHandler). Ctrl+C or a terminate signal quits the app, as its own Exit does. Work for
+// the UI runs on one thread.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -31,6 +35,9 @@ namespace Microsoft.UI.Xaml
         /// <summary>Runs the app on this thread until its last window closes or it quits.</summary>
         public static void Start(Action<ApplicationInitializationCallbackParams> callback)
         {
+            // Here the console is the only way out: interrupting or terminating it quits the app.
+            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Quit);
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Quit);
             Microsoft.Maui.MauiWindowsHost.Dispatcher.Run(() =>
             {
                 callback(new ApplicationInitializationCallbackParams());
@@ -41,6 +48,12 @@ namespace Microsoft.UI.Xaml
         protected Application()
         {
             Current = this;
+        }
+
+        private static void Quit(PosixSignalContext context)
+        {
+            context.Cancel = true;
+            Microsoft.Maui.MauiWindowsHost.Dispatcher.Dispatch(() => Microsoft.Maui.Controls.Application.Current?.Quit());
         }
 
         protected virtual void OnLaunched()
@@ -111,6 +124,79 @@ namespace Microsoft.Maui
         protected override object CreatePlatformElement() => new Microsoft.UI.Xaml.Window();
     }
 
+    /// <summary>
+    /// A MAUI WebView's platform side, a WebView2 as on Windows: it loads a URL source, and for an
+    /// HTML source submits the page's form (posts its fields to its action, as the auto-submitting
+    /// form does once loaded), raising Navigating and Navigated with each address. No script runs.
+    /// </summary>
+    internal sealed class HostWebViewHandler() : WebViewHandler(HostMapper, HostCommands), IWebViewDelegate
+    {
+        private static readonly HttpClient Http = new();
+
+        private static readonly PropertyMapper<IWebView, IWebViewHandler> HostMapper = new(Mapper)
+        {
+            [nameof(IWebView.Source)] = (handler, webView) => webView.Source?.Load((HostWebViewHandler)handler),
+        };
+
+        private static readonly CommandMapper<IWebView, IWebViewHandler> HostCommands = new(CommandMapper)
+        {
+            [nameof(IWebView.EvaluateJavaScriptAsync)] = (handler, webView, args) => (args as EvaluateJavaScriptAsyncRequest)?.TrySetResult(null!),
+        };
+
+        protected override object CreatePlatformView() => new Microsoft.UI.Xaml.Controls.WebView2();
+
+        protected override void ConnectHandler(object platformView)
+        {
+            base.ConnectHandler(platformView);
+            ((Microsoft.UI.Xaml.Controls.WebView2)platformView).Initialize();
+        }
+
+        public void LoadUrl(string? url)
+        {
+            if (url != null)
+            {
+                _ = NavigateAsync(url, null);
+            }
+        }
+
+        public void LoadHtml(string? html, string? baseUrl)
+        {
+            var action = Regex.Match(html ?? "", "<form[^>]*action=\"([^\"]*)\"");
+            if (action.Success)
+            {
+                var fields = Regex.Matches(html!, "<input[^>]*name=\"([^\"]*)\"[^>]*value=\"([^\"]*)\"")
+                    .ToDictionary(field => System.Net.WebUtility.HtmlDecode(field.Groups[1].Value), field => System.Net.WebUtility.HtmlDecode(field.Groups[2].Value));
+                _ = NavigateAsync(System.Net.WebUtility.HtmlDecode(action.Groups[1].Value), fields);
+            }
+        }
+
+        private async Task NavigateAsync(string url, Dictionary<string, string>? form)
+        {
+            if (VirtualView.Navigating(WebNavigationEvent.NewPage, url))
+            {
+                return;
+            }
+            var result = WebNavigationResult.Failure;
+            try
+            {
+                using var response = form == null ? await Http.GetAsync(url) : await Http.PostAsync(url, new FormUrlEncodedContent(form));
+                url = response.RequestMessage?.RequestUri?.ToString() ?? url;
+                result = response.IsSuccessStatusCode ? WebNavigationResult.Success : WebNavigationResult.Failure;
+            }
+            catch (HttpRequestException)
+            {
+            }
+            MauiWindowsHost.Dispatcher.Dispatch(() =>
+            {
+                if (VirtualView != null)
+                {
+                    MauiWindowsHost.Shows((VirtualView as WebView)?.Window, url);
+                    VirtualView.Navigated(WebNavigationEvent.NewPage, url, result);
+                }
+            });
+        }
+    }
+
     /// <summary>The host's own calls, for the stand-ins that serve windows and for tests.</summary>
     public static class MauiWindowsHost
     {
@@ -137,10 +223,27 @@ namespace Microsoft.Maui
             }
             window.Created();
             window.Activated();
+            if ((mauiWindow.Page as ContentPage)?.Content is WebView { Handler: null } webView)
+            {
+                var webViewHandler = new HostWebViewHandler();
+                webViewHandler.SetMauiContext(mauiWindow.Handler!.MauiContext!);
+                webView.Handler = webViewHandler;
+            }
             string shows = WindowViewers.Select(viewer => viewer(mauiWindow)).FirstOrDefault(url => url != null) ?? "";
             string line = $"{mauiWindow.Page?.GetType().Name ?? "Window"} {shows}".TrimEnd();
             OpenWindows[window] = line;
             Console.WriteLine($"window opened: {line}");
+        }
+
+        /// <summary>A window's web view has navigated: the line names the address it shows now.</summary>
+        internal static void Shows(MauiWindow? window, string url)
+        {
+            if (window != null && OpenWindows.ContainsKey(window))
+            {
+                string line = $"{window.Page?.GetType().Name ?? "Window"} {url}";
+                OpenWindows[window] = line;
+                Console.WriteLine($"window shows: {line}");
+            }
         }
 
         internal static void Close(IWindow window)

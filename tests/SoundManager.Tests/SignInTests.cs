@@ -1,3 +1,4 @@
+using Microsoft.Maui;
 using Bunit;
 using SoundManager.Components;
 using SoundManager.Components.Pages;
@@ -133,6 +134,31 @@ public class SignInTests : IDisposable
         TestApp.OnUi(() => { MainWindow.RequestLogoutToLoginWindow(); return true; }).Wait();
         Assert.False(UserSystem.CheckLoginState());
         Assert.NotNull(LoginWindow.Instance);
+    }
+
+    [Fact]
+    public void TheVipCentreSignsInWithTheTokenAndGoesOnToTheVipPage()
+    {
+        var email = $"vip{Guid.NewGuid():N}@test.dev";
+        var account = _app.Accounts.Add(email, "secret123");
+        (account.Token, account.TokenTime) = ("token-1", DateTime.UtcNow.AddDays(1));
+
+        string Shows(string? token)
+        {
+            TestApp.OnUi(() => { new VipCenterWindow { Email = email, Token = token }.Show(); return true; }).Wait();
+            try
+            {
+                return TestApp.WaitFor(() => MauiWindowsHost.OpenWindowLines.FirstOrDefault(line => line.StartsWith("VipCenterPage") && !line.Contains("/api/")))!;
+            }
+            finally
+            {
+                TestApp.OnUi(() => { VipCenterWindow.Instance?.Close(); return true; }).Wait();
+            }
+        }
+
+        Assert.Equal($"VipCenterPage {Protocol.WebUrl.VipIndex}", Shows("token-1"));
+        // Without a token the page signs in on the site's own login page.
+        Assert.Equal($"VipCenterPage {Protocol.WebUrl.VipLogin}", Shows(null));
     }
 
     [Fact]
