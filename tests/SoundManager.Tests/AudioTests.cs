@@ -182,12 +182,17 @@ public class AudioTests
     }
 
     [Fact]
-    public void FlacIsRefusedAsAFileThatCannotBeDecoded()
+    public async Task FlacPlaysItsToneFromTheStartOrAPointAndDrawsItsPreview()
     {
+        var flac = Data("tone.flac");
         using var service = new AudioPlaybackService();
-        var error = Assert.Throws<NotSupportedException>(() => service.Play(Data("tone.flac"), 0));
-        Assert.Contains("FLAC", error.Message);
-        Assert.Null(Record.Exception(() => new SoundFileWriter().Save(Data("tone.flac"), Path.Combine(Dir, "flac.wav"))));
-        Assert.False(File.Exists(Path.Combine(Dir, "flac.wav")));
+        var heard = Heard(() => PlayToEnd(service, flac));
+        Assert.InRange(SoundingFrames(heard), 8400, 9200);
+        Assert.InRange(Frequency(heard), 400, 480);
+        Assert.InRange(Peak(heard), 0.65f, 0.75f);
+        Assert.InRange(SoundingFrames(Heard(() => PlayToEnd(service, flac, 0.1))), 4200, 4700);
+
+        var preview = await new WaveformPreviewService().GeneratePreviewAsync(flac);
+        Assert.InRange((int)preview.Max(), 60, 80);
     }
 }
