@@ -50,12 +50,13 @@ namespace SoundManager.Model
         /// </summary>
         public string GetFullPath()
         {
-            // The root folder's Name holds its absolute path. Trailing separators are trimmed so
-            // that, for example, "D:\Sfx\" becomes "D:\Sfx" before children are combined onto it.
+            // The root folder's Name holds its absolute path. A trailing separator is trimmed so
+            // that, for example, "D:\Sfx\" becomes "D:\Sfx" before children are combined onto it;
+            // a drive or file system root such as "D:\" or "/" keeps its separator.
             if (IsRoot)
             {
                 // 根文件夹返回去除末尾分隔符的Name
-                return Name.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+                return System.IO.Path.TrimEndingDirectorySeparator(Name);
             }
             else
             {

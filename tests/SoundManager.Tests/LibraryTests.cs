@@ -144,6 +144,14 @@ public class LibraryTests
     }
 
     [Fact]
+    public void AFolderPathDropsATrailingSeparatorButARootKeepsItsOwn()
+    {
+        var root = new SoundFolder { Name = Path.GetPathRoot(TestApp.DataRoot)! };
+        Assert.Equal(Path.Combine(root.Name, "Sfx"), new SoundFolder { Name = "Sfx", ParentId = 1, Parent = root }.GetFullPath());
+        Assert.Equal(TestApp.DataRoot, new SoundFolder { Name = TestApp.DataRoot + Path.DirectorySeparatorChar }.GetFullPath());
+    }
+
+    [Fact]
     public async Task FolderListPagesSortsIndexesAndSteps()
     {
         var (_, root) = await ImportAsync(MakeTree());
