@@ -194,8 +194,10 @@ public class AppDbContext : DbContext
     public List<int> QueryFtsMatchIds(string matchExpr)
     {
         var ids = new List<int>();
-        using var connection = Database.GetDbConnection();
-        connection.Open();
+        // The connection is the context's own: it is opened and closed through the context, never
+        // disposed here.
+        var connection = Database.GetDbConnection();
+        Database.OpenConnection();
         using var command = connection.CreateCommand();
         // The match expression goes in as a parameter, not as SQL text. FTS5 query syntax inside
         // it still applies.
@@ -210,6 +212,8 @@ public class AppDbContext : DbContext
             // The rowid is the Sound Id, because content_rowid maps to the Id column.
             ids.Add(reader.GetInt32(0));
         }
+        reader.Close();
+        Database.CloseConnection();
         return ids;
     }
 
