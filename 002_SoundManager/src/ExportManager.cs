@@ -16,8 +16,6 @@ public sealed class ExportManager
         // Invalid selections (no source path, or end not after start) schedule nothing and leave
         // any earlier build in place.
         if (!snapshot.IsValid) return;
-        // Clears every earlier export file so only the one built next remains in the temp folder.
-        ExportTempCleanup.CleanupAll();
 
         lock (_sync)
         {
@@ -25,10 +23,13 @@ public sealed class ExportManager
             if (snapshot.Equals(_lastSnapshot) && !string.IsNullOrWhiteSpace(_prebuiltPath) && File.Exists(_prebuiltPath))
                 return;
             // Cancels a pending build so only the latest selection publishes a result. A build
-            // already inside Save is not interrupted by this token.
+            // already inside Save is not interrupted by this token, but it publishes nothing.
             _prepCts?.Cancel();
             _prepCts = new CancellationTokenSource();
         }
+        // Clears export files left from earlier; the published file, a drag's file and a build in
+        // progress are newer and stay.
+        ExportTempCleanup.CleanupOldFiles(TimeSpan.FromMinutes(10));
         var token = _prepCts.Token;
         _ = Task.Run(async () =>
         {

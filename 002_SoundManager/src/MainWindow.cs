@@ -153,7 +153,7 @@ public class MainWindow : WindowBase<MainWindow, MainPage>
         if (main is null || string.IsNullOrWhiteSpace(path))
             return;
 
-        var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         var existing = SoundLibrarySystem.GetSoundLibrarys().FirstOrDefault(library =>
             library.RootFolder != null && string.Equals(library.RootFolder.GetFullPath(), fullPath, StringComparison.OrdinalIgnoreCase));
         if (existing is null)

@@ -54,6 +54,8 @@ namespace SoundManager
                 _source = source;
                 _channelCount = source.WaveFormat.Channels;
                 _sampleRate = source.WaveFormat.SampleRate;
+                // CurrentTime counts from the start time, in interleaved samples like the position.
+                _startSampleOffset = (long)(startTimeSeconds * _sampleRate * _channelCount);
 
                 try
                 {

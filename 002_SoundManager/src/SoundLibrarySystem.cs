@@ -605,7 +605,8 @@ public static class SoundLibrarySystem
             return new UpdateSoundFolderResult
             {
                 succeed = true,
-                soundFolder = folder,
+                // The old folder row is deleted; the caller gets the rebuilt one.
+                soundFolder = await db.SoundFolders.AsNoTracking().FirstOrDefaultAsync(f => f.Id == folderId, cancellationToken),
                 elapsed = totalStopwatch.Elapsed,
             };
         }

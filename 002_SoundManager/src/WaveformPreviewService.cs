@@ -271,9 +271,9 @@ public sealed class WaveformPreviewService : IWaveformPreviewService
         }
 
         segments.Reverse();
-        // Trailing separators are trimmed from the root name so Path.Combine does not produce a
-        // doubled separator.
-        var result = segments[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        // A trailing separator is trimmed from the root name, as SoundFolder.GetFullPath does; a
+        // drive or file system root keeps it, so the combined path stays rooted.
+        var result = Path.TrimEndingDirectorySeparator(segments[0]);
         for (var i = 1; i < segments.Count; i++)
         {
             result = Path.Combine(result, segments[i]);

@@ -38,6 +38,20 @@ public class ExportDragTests
     }
 
     [Fact]
+    public void APrebuiltExportIsReusedForTheSameSelection()
+    {
+        var manager = new ExportManager();
+        var snapshot = new ExportSelectionSnapshot(AudioTests.Tone("prebuilt.wav"), 0.25, 0.75, false, 1f, 1f, 1f, "prebuilt.wav");
+        manager.SchedulePrebuild(snapshot);
+        var path = TestApp.WaitFor(() => manager.GetPrebuiltPath(snapshot));
+
+        manager.SchedulePrebuild(snapshot);
+        Assert.Equal(path, manager.GetPrebuiltPath(snapshot));
+        using var reader = new WaveFileReader(path);
+        Assert.InRange(reader.TotalTime.TotalSeconds, 0.49, 0.51);
+    }
+
+    [Fact]
     public async Task ASourceFileDragChecksItsFiles()
     {
         var service = new WindowsExportDragService();

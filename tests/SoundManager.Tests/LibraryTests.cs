@@ -112,6 +112,7 @@ public class LibraryTests
 
         using var db = new AppDbContext();
         var newRoot = db.SoundLibraries.Include(l => l.RootFolder).Single(l => l.Id == library.Id).RootFolder!;
+        Assert.Equal(newRoot.Id, result.soundFolder!.Id);
         var names = db.Sounds.Include(s => s.SoundFolder).Where(s => s.SoundFolder.Path.StartsWith(newRoot.Path)).Select(s => s.Name).ToList();
         Assert.Contains("Rain Storm.wav", names);
         Assert.Contains("Hinge.wav", names);

@@ -52,11 +52,30 @@ public class MainListTests : IDisposable
         Click(list, 2, shift: true);
         list.WaitForAssertion(() => Assert.Equal(3, Selected(list)));
 
+        // A second Shift-click moves the range's other end from the same anchor.
+        Click(list, 3, shift: true);
+        list.WaitForAssertion(() => Assert.Equal(4, Selected(list)));
+
         Click(list, 1, ctrl: true);
-        list.WaitForAssertion(() => Assert.Equal(2, Selected(list)));
+        list.WaitForAssertion(() => Assert.Equal(3, Selected(list)));
 
         Click(list, 3);
         list.WaitForAssertion(() => Assert.Equal(1, Selected(list)));
+    }
+
+    [Fact]
+    public void HistoryRowsSelectRangesFromOneAnchor()
+    {
+        var entries = DatabaseTests.AddSounds("h1.wav", "h2.wav", "h3.wav", "h4.wav")
+            .Select((sound, i) => new PlaybackHistoryEntry { EntryId = i + 1, Sound = sound }).ToList();
+        var list = _context.Render<MainList>(p => p.Add(l => l.IsHistoryMode, true).Add(l => l.HistorySounds, entries));
+        list.WaitForAssertion(() => Assert.Equal(4, list.FindAll("[data-sound-id]").Count), TimeSpan.FromSeconds(10));
+
+        Click(list, 3);
+        Click(list, 1, shift: true);
+        list.WaitForAssertion(() => Assert.Equal(3, Selected(list)));
+        Click(list, 0, shift: true);
+        list.WaitForAssertion(() => Assert.Equal(4, Selected(list)));
     }
 
     [Fact]

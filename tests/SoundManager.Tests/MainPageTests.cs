@@ -1,3 +1,4 @@
+using System.Globalization;
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
@@ -110,6 +111,12 @@ public class MainPageTests : IDisposable
         await Key("ArrowUp", "ArrowUp");
         page.WaitForAssertion(() => Assert.Equal("k1.wav", content.Instance.Sound?.Name), TimeSpan.FromSeconds(10));
 
+        // Ctrl+Shift+ArrowDown turns the volume down and stays on the sound.
+        var volume = content.Instance.GetAudioService.Volume;
+        await page.InvokeAsync(() => page.Find(".main-page").KeyDown(new KeyboardEventArgs { Key = "ArrowDown", Code = "ArrowDown", CtrlKey = true, ShiftKey = true }));
+        page.WaitForAssertion(() => Assert.Equal(volume - 0.1f, content.Instance.GetAudioService.Volume, 0.001f), TimeSpan.FromSeconds(10));
+        Assert.Equal("k1.wav", content.Instance.Sound?.Name);
+
         await Key(" ", "Space");
         var history = IPlatformApplication.Current!.Services.GetRequiredService<PlaybackHistoryService>();
         TestApp.WaitFor(() => history.GetSnapshot().Any(e => e.Sound!.Id == sounds[0].Id));
@@ -117,6 +124,50 @@ public class MainPageTests : IDisposable
         await Key("h", "KeyH");
         page.WaitForAssertion(() => Assert.True(page.FindComponent<Components.Pages.MainComponents.MainList>().Instance.IsHistoryMode), TimeSpan.FromSeconds(10));
         await content.Instance.DisposeAudioAsync();
+    }
+
+    [Fact]
+    public async Task ADecodedLengthOutlivesARenderAndCssNumbersKeepTheirDotInACommaCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            // The sound's metadata gives no length: the waveform build decodes it.
+            var sound = DatabaseTests.AddSounds("nolength.wav")[0];
+            Directory.CreateDirectory(Path.GetDirectoryName(sound.GetFullPath())!);
+            File.Copy(AudioTests.Tone("nolength.wav", seconds: 0.3), sound.GetFullPath(), true);
+            var content = _context.Render<Components.Pages.MainComponents.MainContent>(p => p.Add(c => c.Sound, sound));
+            await content.InvokeAsync(() => content.Instance.OnTimelineRectChanged(0, 700));
+            content.WaitForAssertion(() => Assert.NotEmpty(content.FindAll(".tick")), TimeSpan.FromSeconds(10));
+
+            content.Render(p => p.Add(c => c.IsHistoryMode, false));
+            await content.InvokeAsync(() => content.Instance.SeekToRatioFromPreviewAsync(0.5, false));
+            Assert.Equal("left:50%", content.Find(".playhead-wrapper").GetAttribute("style"));
+            Assert.All(content.FindAll(".tick"), tick => Assert.DoesNotContain(",", tick.GetAttribute("style")));
+
+            var toast = _context.Render<Components.Pages.MainComponents.MainProgressToast>(p => p.Add(t => t.ProgressPercent, 33));
+            Assert.Contains("--progress-angle: 118.8deg;", toast.Markup);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void TheAudioTermManagerReportsItsGridOncePerShowing()
+    {
+        int reported = 0;
+        var modal = _context.Render<Components.Pages.MainComponents.MainTabBarAudioTermModal>(p => p
+            .Add(m => m.ShowAudioTermModal, true)
+            .Add(m => m.OnTermGridReady, (Microsoft.AspNetCore.Components.ElementReference _) => reported++));
+        modal.Render();
+        Assert.Equal(1, reported);
+
+        modal.Render(p => p.Add(m => m.ShowAudioTermModal, false));
+        modal.Render(p => p.Add(m => m.ShowAudioTermModal, true));
+        Assert.Equal(2, reported);
     }
 
     [Fact]

@@ -5,19 +5,20 @@ namespace SoundManager.Tests;
 
 public class SoundTouchTests
 {
-    private sealed class Tone(int sampleRate, double frequency, double seconds) : ISampleProvider
+    /// <summary>The tone in the first channel; any other channels are silent.</summary>
+    private sealed class Tone(int sampleRate, double frequency, double seconds, int channels = 1) : ISampleProvider
     {
         private long _position;
-        private readonly long _total = (long)(sampleRate * seconds);
+        private readonly long _total = (long)(sampleRate * seconds) * channels;
 
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 1);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, channels);
 
         public int Read(float[] buffer, int offset, int count)
         {
             int n = (int)Math.Min(count, _total - _position);
             for (int i = 0; i < n; i++, _position++)
             {
-                buffer[offset + i] = (float)(0.5 * Math.Sin(2 * Math.PI * frequency * _position / sampleRate));
+                buffer[offset + i] = _position % channels == 0 ? (float)(0.5 * Math.Sin(2 * Math.PI * frequency * (_position / channels) / sampleRate)) : 0;
             }
             return n;
         }
@@ -59,5 +60,15 @@ public class SoundTouchTests
 
         Assert.InRange(output.Length / (double)sampleRate, seconds * 0.95, seconds * 1.08);
         Assert.InRange(Frequency(output, sampleRate), frequency * 0.97, frequency * 1.03);
+    }
+
+    [Fact]
+    public void SixChannelsStayApartAtAnotherTempo()
+    {
+        var output = ReadAll(new SoundTouchSampleProvider(new Tone(44100, 440, 1.0, channels: 6), 2.0f, 1.0f));
+
+        Assert.Equal(0, output.Length % 6);
+        Assert.InRange(output.Where((_, i) => i % 6 == 0).Max(Math.Abs), 0.4f, 0.6f);
+        Assert.Equal(0f, output.Where((_, i) => i % 6 != 0).Max(Math.Abs));
     }
 }

@@ -7,12 +7,13 @@ namespace SoundManager.NAudio
         private MiniaudioPlayer? player;
         private bool isPlaying = false;
         private string? currentFilePath = null;
+        private int playRequest = 0;
 
         public bool IsPlaying { get { return isPlaying; } }
 
         /// <summary>
-        /// Toggling mono changes the chain's output format, so an active player is rebuilt rather
-        /// than only switching the downmix.
+        /// Toggling mono changes the chain's output format, so a playing player is rebuilt rather
+        /// than only switching the downmix; a paused one gets the new chain when it resumes.
         /// </summary>
         public override bool IsMono{
             get {return isMono;}
@@ -21,7 +22,7 @@ namespace SoundManager.NAudio
                 if (isMono != value){
                     isMono = value;
                     // 重建声音出声设备
-                    if (player != null){
+                    if (player != null && isPlaying){
                         ReBuildPortAudioPlayer();
                     }
                 }
@@ -30,26 +31,41 @@ namespace SoundManager.NAudio
 
         /// <summary>
         /// Reads the position before rebuilding, because BuildProcessingChain opens a new reader,
-        /// then seeks that reader back to it.
+        /// then seeks that reader back to it. The old reader and SoundTouch state are released.
         /// </summary>
         private void ReBuildPortAudioPlayer(){
             double time = GetTime();
             player?.Stop();
+            base.Stop();
             
             var sampleProvider = BuildProcessingChain(currentFilePath!);
             player = new ();
             SetTime(time);
+            StartTrimAt(time);
             player.Play(sampleProvider!, time);
         }
 
-        public void Play(
+        /// <summary>
+        /// The reader already stands at the start time inside the trimmed range, so the trim skips
+        /// nothing more and takes only what is left of the range.
+        /// </summary>
+        private void StartTrimAt(double seconds){
+            offsetSampleProvider!.SkipOver = TimeSpan.Zero;
+            offsetSampleProvider.Take -= TimeSpan.FromSeconds(Math.Max(0, seconds - skipTime));
+        }
+
+        /// <summary>
+        /// The returned task ends once the player has started, and carries any failure to open the
+        /// file or the device.
+        /// </summary>
+        public Task Play(
             string filePath,
             float skipSeconds = 0f,
             float takeSeconds = -1f,
             double startSeconds = 0.0)
         {
             currentFilePath = filePath;
-            DoPlay(filePath, skipSeconds, takeSeconds, startSeconds);
+            return DoPlay(filePath, skipSeconds, takeSeconds, startSeconds);
         }
 
         private async Task DoPlay(
@@ -58,9 +74,14 @@ namespace SoundManager.NAudio
             float takeSeconds = -1f,
             double startSeconds = 0.0)
         {
-            // Releases the previous player and reader before the new file is opened.
+            // Releases the previous player and reader before the new file is opened. A newer Play
+            // that comes in during the wait takes over, and this one starts nothing.
+            int request = ++playRequest;
             Stop();
             await Task.Delay(10);
+            if (request != playRequest){
+                return;
+            }
             waveStream = CreateReader(filePath);
             if (waveStream == null){
                 return;
@@ -79,8 +100,12 @@ namespace SoundManager.NAudio
                 startSeconds = endTime;
             }
 
+            // The chain opens a reader of its own; this one only gave the length.
+            waveStream.Dispose();
             var sampleProvider = BuildProcessingChain(filePath);
             player = new ();
+            SetTime(startSeconds);
+            StartTrimAt(startSeconds);
             player.Play(sampleProvider!, startSeconds);
             isPlaying = true;
         }
@@ -115,7 +140,7 @@ namespace SoundManager.NAudio
         public void SetTime(double seconds)
         {
             double endTime = skipTime + takeTime;
-            endTime = takeTime == -1.0 ? double.MaxValue : takeTime;
+            endTime = takeTime == -1.0 ? double.MaxValue : endTime;
             // Seeks earlier than SkipTime are moved up to it.
             if (seconds < skipTime){
                 seconds = skipTime;

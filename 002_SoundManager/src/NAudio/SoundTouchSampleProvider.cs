@@ -85,12 +85,14 @@ namespace SoundManager.NAudio
                     return 0;
                 }
 
-                // Never reads more than the scratch buffer holds or more than is still needed.
-                int sourceRequest = Math.Min(sourceBuffer.Length, count - samplesWritten);
+                // Never reads more than the scratch buffer holds or more than is still needed, and
+                // only whole frames, so no channel's sample is left over: 4096 in six channels
+                // reads 4092.
+                int sourceRequest = Math.Min(sourceBuffer.Length, count - samplesWritten) / WaveFormat.Channels * WaveFormat.Channels;
                 int sourceSamples = 0;
 
                 // 1. 喂入数据 (如果源还没结束)
-                if (!sourceEnded){
+                if (!sourceEnded && sourceRequest > 0){
                     sourceSamples = source.Read(sourceBuffer, 0, sourceRequest);
                     if (sourceSamples > 0){
                         int sourceFrames = sourceSamples / WaveFormat.Channels;

@@ -132,6 +132,9 @@ namespace SoundManager.Systems
                         // Logs the incoming, normalized and stored lists together before
                         // rethrowing, so a failed save can be traced to its input.
                         Log.Info($"保存音频词条配置失败,原因:{ex},传入:{DescribeAudioTermItems(incoming)},归一化:{DescribeAudioTermItems(snapshot)},数据库现有:{DescribeAudioTermItems(settings.Items)}");
+                        // The context is shared: the failed changes are dropped so no later save
+                        // commits or fails on them.
+                        db.ChangeTracker.Clear();
                         throw;
                     }
 

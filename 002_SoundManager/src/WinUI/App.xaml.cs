@@ -59,8 +59,15 @@ public partial class App : MauiWinUIApplication
     /// </summary>
     public static void SetInputNonClientPointerSource(Microsoft.Maui.Controls.Window window, Microsoft.Maui.Controls.VisualElement vs)
     {
+        // Bounds are relative to the parent and in device-independent units, while the region is
+        // in window pixels: the parents' offsets are added and the display's scale applied.
         var vsRect = vs.Bounds;
-        RectInt32[] rects = new[] { new RectInt32((int)vsRect.X, (int)vsRect.Y, (int)vsRect.Width, (int)vsRect.Height) };
+        for (var parent = vs.Parent as Microsoft.Maui.Controls.VisualElement; parent != null; parent = parent.Parent as Microsoft.Maui.Controls.VisualElement)
+        {
+            vsRect = vsRect.Offset(parent.X, parent.Y);
+        }
+        var density = DeviceDisplay.MainDisplayInfo.Density;
+        RectInt32[] rects = new[] { new RectInt32((int)(vsRect.X * density), (int)(vsRect.Y * density), (int)(vsRect.Width * density), (int)(vsRect.Height * density)) };
 
         var currentWindow = ((window.Handler.PlatformView) as Microsoft.UI.Xaml.Window);
         IntPtr hWnd = WindowNative.GetWindowHandle(currentWindow);

@@ -94,6 +94,8 @@ public sealed class MacExportDragService : IWarmableExportDragService, IExportDr
 
         bool attachedToActive = false;
         ExportDragResult? completedResult = null;
+        TaskCompletionSource<ExportDragResult>? replacedPendingTcs = null;
+        TaskCompletionSource<ExportDragResult>? replacedActiveTcs = null;
         lock (_sync)
         {
             // A native session can end before the matching StartDragAsync call arrives, when it
@@ -116,6 +118,10 @@ public sealed class MacExportDragService : IWarmableExportDragService, IExportDr
             }
             else
             {
+                // The callers of the requests this one replaces are answered Canceled below, so
+                // none of them waits forever.
+                replacedPendingTcs = _pendingTcs;
+                replacedActiveTcs = _activeTcs;
                 _pendingRequest = request;
                 _pendingTcs = tcs;
                 _activeTcs = null;
@@ -127,6 +133,9 @@ public sealed class MacExportDragService : IWarmableExportDragService, IExportDr
                 _preparedTempPath = null;
             }
         }
+
+        replacedPendingTcs?.TrySetResult(new ExportDragResult { Status = ExportDragStatus.Canceled });
+        replacedActiveTcs?.TrySetResult(new ExportDragResult { Status = ExportDragStatus.Canceled });
 
         if (completedResult is not null)
             return completedResult;
@@ -416,6 +425,11 @@ public sealed class MacExportDragService : IWarmableExportDragService, IExportDr
         string? path;
         lock (_sync)
         {
+            // A drag replaced by a newer request has no active request left, and _activeTempPath
+            // holds the pending request's path, which must stay for its activation.
+            if (_activeRequest is null)
+                return;
+
             tcs = _activeTcs;
             completedRequest = _activeRequest;
             path = _activeTempPath;
@@ -574,7 +588,18 @@ public sealed class MacExportDragService : IWarmableExportDragService, IExportDr
                 }
             }
 
-            _service.EnsureTempFileExists(request, tempPath);
+            // A file that cannot be written ends the request here: no exception leaves this
+            // native callback, and the caller is answered.
+            try
+            {
+                _service.EnsureTempFileExists(request, tempPath);
+            }
+            catch (Exception ex)
+            {
+                Log.Info($"Export drag: the export file could not be written: {ex.Message}");
+                _service.CompleteActiveDrag(UIDropOperation.Cancel);
+                return Array.Empty<UIDragItem>();
+            }
             return new[] { CreateDragItem(tempPath) };
         }
 

@@ -22,13 +22,14 @@ public sealed class ShortcutManager
         var code = NormalizeCode(codeRaw);
 
         // These checks run before any modifier test, so up and down arrows select files whatever
-        // modifiers are held.
-        if (key is "arrowup" || code is "arrowup")
+        // modifiers are held, except Ctrl+Shift (or Cmd+Shift), which changes the volume below.
+        var volumeModifier = (ctrlKey || metaKey) && shiftKey && !altKey;
+        if (!volumeModifier && (key is "arrowup" || code is "arrowup"))
         {
             command = ShortcutCommand.SelectPreviousFile;
             return true;
         }
-        if (key is "arrowdown" || code is "arrowdown")
+        if (!volumeModifier && (key is "arrowdown" || code is "arrowdown"))
         {
             command = ShortcutCommand.SelectNextFile;
             return true;

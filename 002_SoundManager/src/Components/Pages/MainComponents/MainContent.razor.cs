@@ -1283,7 +1283,10 @@ public class MainContent : ComponentBase, IAsyncDisposable
         {
             if (Sound != null)
             {
-                DurationSeconds = Math.Max(0, Sound.Duration.TotalSeconds);
+                // A length decoded by the waveform build for a sound whose metadata gave none stays
+                // while that sound is shown.
+                if (!ReferenceEquals(Sound, _lastSound) || Sound.Duration.TotalSeconds > 0)
+                    DurationSeconds = Math.Max(0, Sound.Duration.TotalSeconds);
 
                 // The autoplay request is consumed on every parameter set that has a sound,
                 // whether or not the sound changed. It therefore applies to one parameter set
@@ -3768,7 +3771,7 @@ public class MainContent : ComponentBase, IAsyncDisposable
             {
                 builder.OpenElement(120, "div");
                 builder.AddAttribute(121, "class", "tick " + (tick.IsMajor ? "major" : "minor"));
-                builder.AddAttribute(122, "style", "left:" + $"{TimeToPercent(tick.Time)}%");
+                builder.AddAttribute(122, "style", "left:" + FormatCssPercent(TimeToPercent(tick.Time)));
                 if (tick.IsMajor && tick.ShowLabel)
                 {
                     builder.OpenElement(123, "div");

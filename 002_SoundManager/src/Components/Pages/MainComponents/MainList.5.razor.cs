@@ -338,7 +338,12 @@ public partial class MainList : ComponentBase, IAsyncDisposable
             return false;
         }
 
+        var anchorIndex = _selectionAnchorIndex;
+        var anchorSoundId = _selectionAnchorSoundId;
         ClearMultiSelection();
+        // The anchor stays, so a later Shift-click moves the range's other end.
+        _selectionAnchorIndex = anchorIndex;
+        _selectionAnchorSoundId = anchorSoundId;
         // The range is clipped to the history list length, so an anchor past the end just selects
         // fewer rows.
         for (var i = begin; i <= end && i < HistorySounds.Count; i++)
@@ -414,6 +419,9 @@ public partial class MainList : ComponentBase, IAsyncDisposable
         }
 
         ClearMultiSelection();
+        // The anchor stays, so a later Shift-click moves the range's other end.
+        _selectionAnchorIndex = anchorIndex;
+        _selectionAnchorSoundId = anchorSoundId;
         foreach (var item in sounds)
         {
             AddSelectedSound(item);

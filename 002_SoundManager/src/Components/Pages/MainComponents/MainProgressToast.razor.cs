@@ -75,8 +75,9 @@ public class MainProgressToast : ComponentBase
         // Each percent is 3.6 degrees, so 0–100 maps to 0–360. For example, 45 gives 162deg, and
         // 150 is clamped to 360deg.
         var angle = Math.Clamp(ProgressPercent, 0, 100) * 3.6;
-        // "0.##" drops trailing zeros, so 33 renders as 118.8deg and 50 as 180deg.
-        return $"--progress-angle: {angle:0.##}deg;";
+        // "0.##" drops trailing zeros, so 33 renders as 118.8deg and 50 as 180deg. The invariant
+        // culture keeps the dot that CSS needs whatever the app's culture.
+        return FormattableString.Invariant($"--progress-angle: {angle:0.##}deg;");
     }
 
     private string GetDisplayFilePath()

@@ -11,6 +11,7 @@ namespace SoundManager.Components.Pages.MainComponents;
 public class MainTabBarAudioTermModal : ComponentBase
 {
     private ElementReference _termGridRef;
+    private bool _termGridReported;
 
     [Parameter] public bool ShowAudioTermModal { get; set; }
     [Parameter] public EventCallback OnCloseAudioTermModal { get; set; }
@@ -180,13 +181,19 @@ public class MainTabBarAudioTermModal : ComponentBase
 
     /// <summary>
     /// Runs after every render, not only the first, because the grid element is created anew each
-    /// time the modal is shown.
+    /// time the modal is shown. The grid is reported once per showing: the callback re-renders the
+    /// parent, which renders this modal again.
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (ShowAudioTermModal)
+        if (ShowAudioTermModal && !_termGridReported)
         {
+            _termGridReported = true;
             await OnTermGridReady.InvokeAsync(_termGridRef);
+        }
+        else if (!ShowAudioTermModal)
+        {
+            _termGridReported = false;
         }
     }
 }
