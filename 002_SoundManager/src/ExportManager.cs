@@ -85,6 +85,12 @@ public sealed class ExportManager
         // another selection's settings.
         lock (_sync)
         {
+            // A newer selection was scheduled while Save ran: this file is stale and is dropped.
+            if (token.IsCancellationRequested)
+            {
+                try { File.Delete(tempPath); } catch { }
+                return;
+            }
             oldPath = _prebuiltPath;
             _prebuiltPath = tempPath;
             _lastSnapshot = snapshot;

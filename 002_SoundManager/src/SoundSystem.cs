@@ -616,8 +616,8 @@ namespace SoundManager
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 using var image = SixLabors.ImageSharp.Image.Load(imageData);
-                // Resizes to exactly 256 by 256.
-                image.Mutate(x => x.Resize(DisplayCoverMaxWidth, DisplayCoverMaxHeight));
+                // Fits within 256 by 256, keeping the picture's aspect ratio.
+                image.Mutate(x => x.Resize(new ResizeOptions { Mode = SixLabors.ImageSharp.Processing.ResizeMode.Max, Size = new SixLabors.ImageSharp.Size(DisplayCoverMaxWidth, DisplayCoverMaxHeight) }));
 
                 using var stream = new MemoryStream();
                 image.Save(

@@ -19,6 +19,7 @@ namespace SoundManager.NAudio
             Action<double>? onProgressChanged = null)
         {
             string fileName = Path.GetFileNameWithoutExtension(originalFilePath);
+            bool written = false;
             try
             {
                 // 构建处理链
@@ -46,15 +47,19 @@ namespace SoundManager.NAudio
                     onProgressChanged?.Invoke(progress);
                 }
                 writer.Dispose();
+                written = true;
                 onSuccessfully?.Invoke();
             }
             catch (Exception ex)
             {
                 // 发生异常时尝试删除未完成的输出文件
-                if (File.Exists(saveTo)){
-                    File.Delete(saveTo);
+                // A file written in full stays, even when the success callback throws.
+                if (!written){
+                    if (File.Exists(saveTo)){
+                        File.Delete(saveTo);
+                    }
+                    onError?.Invoke();
                 }
-                onError?.Invoke();
             }
             // Runs after both success and failure, releasing the reader and SoundTouch state.
             Stop();

@@ -580,11 +580,14 @@ public sealed class MacExportDragService : IWarmableExportDragService, IExportDr
                 if (sourceFiles is not null && sourceFiles.Count > 0)
                 {
                     // Files that vanished since the request was made are skipped. If all are gone,
-                    // the drag carries no items.
-                    return request.SourceFilePaths!
+                    // the drag carries no items, no session starts, and the request ends here.
+                    var items = request.SourceFilePaths!
                         .Where(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path))
                         .Select(CreateDragItem)
                         .ToArray();
+                    if (items.Length == 0)
+                        _service.CompleteActiveDrag(UIDropOperation.Cancel);
+                    return items;
                 }
             }
 

@@ -331,20 +331,17 @@ public class LoginForgotPassword : BaseComponent
 
             // 发送POST请求
             var response = await PostAsync<VerificationCodeResponse>(url, requestData);
-            if (response != null)
+            ShowWarning(response?.errorCode ?? Protocol.ErrorCode.NetworkError);
+            // No reply, or any code other than Accept, cancels the countdown at once, so the user
+            // can correct the e-mail and resend without waiting out the minute.
+            if (response?.errorCode != Protocol.ErrorCode.None)
             {
-                ShowWarning(response.errorCode);
-                // Any code other than Accept cancels the countdown at once, so the user can
-                // correct the e-mail and resend without waiting out the minute.
-                if (response.errorCode != Protocol.ErrorCode.None)
-                {
-                    countdownTimer.Stop();
-                    countdownTimer.Dispose();
-                    // 发送状态复原
-                    IsCountingDown = false;
-                    UpdateCountdownButtonStyle();
-                    StateHasChanged();
-                }
+                countdownTimer.Stop();
+                countdownTimer.Dispose();
+                // 发送状态复原
+                IsCountingDown = false;
+                UpdateCountdownButtonStyle();
+                StateHasChanged();
             }
         }
         catch (Exception ex)

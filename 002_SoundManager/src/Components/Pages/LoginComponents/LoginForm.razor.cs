@@ -108,7 +108,8 @@ namespace SoundManager.Components.Pages.LoginComponents
 
         protected override Task OnAfterRenderAsync(bool firstRender)
         {
-            EmailRecord = string.Empty;//在页面又创建时清空
+            if (firstRender)
+                EmailRecord = string.Empty;//在页面又创建时清空
             return Task.CompletedTask;
         }
 

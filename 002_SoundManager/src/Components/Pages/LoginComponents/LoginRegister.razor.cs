@@ -184,20 +184,17 @@ public partial class LoginRegister : BaseComponent
             };
 
             var response = await PostAsync<VerificationCodeResponse>(url, parameters);
-            if (response != null)
-            {
-                ShowWarning(response.errorCode);
+            ShowWarning(response?.errorCode ?? ErrorCode.ExceptionError);
 
-                // Only a failure reply ends the countdown early so the user can retry at once; a
-                // success keeps the 60-second wait.
-                if (response.errorCode != ErrorCode.None)
-                {
-                    countdownTimer.Stop();
-                    countdownTimer.Dispose();
-                    IsCountingDown = false;
-                    UpdateCountdownButtonStyle();
-                    StateHasChanged();
-                }
+            // Only a failure reply, or none, ends the countdown early so the user can retry at
+            // once; a success keeps the 60-second wait.
+            if (response?.errorCode != ErrorCode.None)
+            {
+                countdownTimer.Stop();
+                countdownTimer.Dispose();
+                IsCountingDown = false;
+                UpdateCountdownButtonStyle();
+                StateHasChanged();
             }
         }
         catch (Exception e)

@@ -608,20 +608,30 @@ public class MainContent : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Cancels the cover load and the waveform build, then releases the timeline module. The module
-    /// is told to stop observing and to drop its .NET reference before it is disposed, and the .NET
-    /// reference itself is disposed last.
+    /// Cancels the cover load and the waveform build and stops the playback timer, then releases
+    /// the JS modules. The timeline module is told to stop observing and to drop its .NET reference
+    /// before it is disposed, and the .NET reference itself is disposed last.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
         ResetCoverImage();
         _waveformCts?.Cancel();
+        _waveformCts?.Dispose();
+        StopPlaybackTimer();
 
         if (_jsModule != null)
         {
             await _jsModule.InvokeVoidAsync("unobserveTimelineRect");
             await _jsModule.InvokeVoidAsync("clearDotNetHelper");
             await _jsModule.DisposeAsync();
+        }
+        if (_sidePanelJs != null)
+        {
+            await _sidePanelJs.DisposeAsync();
+        }
+        if (_titleJs != null)
+        {
+            await _titleJs.DisposeAsync();
         }
 
         _dotNetRef?.Dispose();
@@ -1515,7 +1525,8 @@ public class MainContent : ComponentBase, IAsyncDisposable
                     "import",
                     "/js/MCTimeline.js");
 
-                _dotNetRef = DotNetObjectReference.Create(this);
+                // One .NET reference serves every showing; DisposeAsync releases it.
+                _dotNetRef ??= DotNetObjectReference.Create(this);
 
                 await _jsModule.InvokeVoidAsync(
                     "setDotNetHelper",

@@ -143,9 +143,9 @@ namespace SoundManager.Components.Pages.MainComponents
         private bool SelectFolderNode(FolderNode node)
         {
             var changedSelection = SelectedNode?.Id != node.Id;
-            // The flag makes the next file-tree container click only clear the flag, instead of
-            // closing the context menu.
-            _suppressClearSelection = true;
+            // Node clicks stop at the node and never reach the container, so no container click
+            // is left to skip: the next click on empty tree space closes the context menu.
+            _suppressClearSelection = false;
             SetSelectedNode(node);
             return changedSelection;
         }
@@ -167,7 +167,7 @@ namespace SoundManager.Components.Pages.MainComponents
         private void ShowMoreOptions(MouseEventArgs e, FolderNode node)
         {
             OnInteraction.InvokeAsync();
-            _suppressClearSelection = true;
+            _suppressClearSelection = false;
             _suppressClearContextMenu = false;
             OnNodeContextMenu(e, node);
         }
@@ -233,9 +233,9 @@ namespace SoundManager.Components.Pages.MainComponents
         private void OnNodeContextMenu(MouseEventArgs e, FolderNode node)
         {
             OnInteraction.InvokeAsync();
-            // Raised before the selection changes, so the container handler treats this gesture as
-            // already handled.
-            _suppressClearContextMenu = true;
+            // A node right-click stops at the node and never reaches the container, so the next
+            // right-click on empty tree space shows the empty-area menu.
+            _suppressClearContextMenu = false;
             var changedSelection = SelectFolderNode(node);
             SetContextMenuNode(node);
             ShowContextMenu = true;

@@ -599,7 +599,7 @@ public partial class MainList
 
     /// <summary>
     /// InvokeAsync runs the action on the component's dispatcher. Cancellation and other exceptions
-    /// end here and are not rethrown.
+    /// end here and are not rethrown; the others are logged with the operation's name.
     /// </summary>
     private async Task RunSafeComponentTaskAsync(Func<Task> action, string operation)
     {
@@ -610,8 +610,9 @@ public partial class MainList
         catch (OperationCanceledException)
         {
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Warning($"[MainList] Event:ComponentTaskFailed;Operation:{operation};Error:{ex}");
         }
     }
 

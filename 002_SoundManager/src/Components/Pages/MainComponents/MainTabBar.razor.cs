@@ -654,8 +654,20 @@ namespace SoundManager.Components.Pages.MainComponents
                 }
             }
 
-            // The sortable binding is released even when the search module was never imported.
+            // The sortable binding is released even when the search module was never imported,
+            // and so is the module kept for later openings.
             await DisposeSortableAsync();
+            if (_sortableJs != null)
+            {
+                try
+                {
+                    await _sortableJs.DisposeAsync();
+                }
+                catch
+                {
+                    // ignore
+                }
+            }
 
             _searchImeDotNetRef?.Dispose();
             _searchImeDotNetRef = null;

@@ -22,9 +22,9 @@ public sealed class MainWaveformService : IMainWaveformService
         Stopwatch totalWatch = Stopwatch.StartNew();
         try
         {
-            // This is checked before taking the gate, so a missing file returns Missing without
-            // waiting behind another analysis.
-            if (!File.Exists(audioPath))
+            // This is checked before taking the gate, so a missing or empty file returns Missing
+            // without waiting behind another analysis.
+            if (!File.Exists(audioPath) || new FileInfo(audioPath).Length == 0)
             {
                 WaveformDiagnosticLog.Info($"MainWaveformMissing soundId:{soundId}; seq:{requestSequence}; elapsedMs:{totalWatch.ElapsedMilliseconds}; {WaveformDiagnosticLog.DescribePath(audioPath)}");
                 return MainWaveformBuildResult.Missing();
