@@ -21,15 +21,17 @@ public sealed class ShortcutManager
         var key = NormalizeKey(keyRaw);
         var code = NormalizeCode(codeRaw);
 
-        // These checks run before any modifier test, so up and down arrows select files whatever
-        // modifiers are held, except Ctrl+Shift (or Cmd+Shift), which changes the volume below.
-        var volumeModifier = (ctrlKey || metaKey) && shiftKey && !altKey;
-        if (!volumeModifier && (key is "arrowup" || code is "arrowup"))
+        // Ctrl (or Cmd) with Shift and without Alt never overlaps with the plain primary-modifier
+        // shortcuts below. The arrow checks run before any other modifier test, so up and down
+        // arrows select files whatever modifiers are held, except this one, which changes the
+        // volume below.
+        var primaryModifierWithShift = (ctrlKey || metaKey) && shiftKey && !altKey;
+        if (!primaryModifierWithShift && (key is "arrowup" || code is "arrowup"))
         {
             command = ShortcutCommand.SelectPreviousFile;
             return true;
         }
-        if (!volumeModifier && (key is "arrowdown" || code is "arrowdown"))
+        if (!primaryModifierWithShift && (key is "arrowdown" || code is "arrowdown"))
         {
             command = ShortcutCommand.SelectNextFile;
             return true;
@@ -156,9 +158,6 @@ public sealed class ShortcutManager
             return true;
         }
 
-        // Needs Shift and forbids Alt, so it never overlaps with the plain primary-modifier
-        // shortcuts above.
-        var primaryModifierWithShift = (ctrlKey || metaKey) && shiftKey && !altKey;
         if (primaryModifierWithShift && (key is "t" || code is "keyt"))
         {
             command = ShortcutCommand.ToggleWindowPin;
