@@ -645,7 +645,7 @@ namespace SoundManager
             soundPlayer.Volume = 0.5f;
             soundPlayer.Pitch = 1.0f;
             soundPlayer.IsMono = false;
-            soundPlayer.Play("/Users/evvodor/Album/Containers/com.soundmanager.soundmanager/Data/Album/一罐土.wav", 0f, 10f, 0d);
+            await soundPlayer.Play("/Users/evvodor/Album/Containers/com.soundmanager.soundmanager/Data/Album/一罐土.wav", 0f, 10f, 0d);
             await Task.Delay(6000);
             soundPlayer.Volume = 1f;
             soundPlayer.Rate = 1.0f;
@@ -666,7 +666,7 @@ namespace SoundManager
             await Task.Delay(1000);
             soundPlayer.Stop();
             await Task.Delay(1000);
-            soundPlayer.Play("/Users/evvodor/Album/Containers/com.soundmanager.soundmanager/Data/Album/一罐土.wav", 0f, -1f, 0d);
+            await soundPlayer.Play("/Users/evvodor/Album/Containers/com.soundmanager.soundmanager/Data/Album/一罐土.wav", 0f, -1f, 0d);
         }
     }
     public static class ThemeSystem

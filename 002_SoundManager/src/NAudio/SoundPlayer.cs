@@ -55,8 +55,8 @@ namespace SoundManager.NAudio
         }
 
         /// <summary>
-        /// The returned task ends once the player has started, and carries any failure to open the
-        /// file or the device.
+        /// The returned task ends once the player has started, and carries any exception thrown
+        /// while the file is opened or the chain is built.
         /// </summary>
         public Task Play(
             string filePath,
