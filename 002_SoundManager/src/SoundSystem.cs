@@ -220,7 +220,6 @@ namespace SoundManager
             PortAudioSharp.Stream? stream = audioStream;
             audioStream = null;
             streamSampleRate = 0;
-            buffer = null;
             ResetCallbackDiagnostics();
 
             if (stream == null)
@@ -238,6 +237,9 @@ namespace SoundManager
             {
                 Log.Info($"PortAudio stream dispose failed, message:{ex.Message}");
             }
+
+            // Released only once the stream is closed, so a callback still running cannot find it gone.
+            buffer = null;
         }
 
         private StreamCallbackResult OnPortAudioStreamCallback(
